@@ -1,0 +1,20 @@
+namespace RenneNo.Data.Serialized;
+
+public class GameUserData : ObservableData
+{
+    private bool _isFavorite = false;
+
+    public bool IsFavorite
+    {
+        get => _isFavorite;
+        set
+        {
+            // Only a real change of the flag queues a notification.
+            if (_isFavorite != value)
+            {
+                _isFavorite = value;
+                QueueChangedEvent();
+            }
+        }
+    }
+}

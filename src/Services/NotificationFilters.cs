@@ -1,0 +1,36 @@
+using ZaltatecGames.ClientModels;
+
+namespace RenneNo.Services;
+
+public static class NotificationFilters
+{
+    private static bool IsVisible(Notification notification)
+    {
+        if (notification.DeleteDate != null)
+        {
+            return false;
+        }
+
+        var expiresAt = notification.GetType().GetProperty("ExpiresAt");
+        if (expiresAt?.PropertyType == typeof(DateTime?))
+        {
+            var val = expiresAt.GetValue(notification);
+            if (val is DateTime expiresValue)
+            {
+                return expiresValue > DateTime.UtcNow;
+            }
+        }
+
+        return true;
+    }
+
+    public static bool IsNews(Notification notification)
+    {
+        return IsVisible(notification) && notification.Type == ENotificationType.News;
+    }
+
+    public static bool IsTickerItem(Notification notification)
+    {
+        return IsVisible(notification) && notification.Type != ENotificationType.News;
+    }
+}
