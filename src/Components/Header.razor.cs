@@ -13,8 +13,6 @@ namespace RenneNo.Components;
 /// <summary>
 /// Header component using Blazor
 /// </summary>
-[WinRT.WinRTRuntimeClassName("Windows.Foundation.IClosable")]
-[WinRT.WinRTExposedType(typeof(WinRT.RenneNoVtableClasses.RenneNo_Pages_GameSettingsWinRTTypeDetails))]
 public class Header : ComponentBase, IDisposable
 {
     private readonly IGameSelectionService GameSelection;
@@ -525,6 +523,19 @@ public class Header : ComponentBase, IDisposable
 
     private static void OnOpenAppConfigClick()
     {
+        try
+        {
+            // Shell execute opens the file in the system's editor for JSON.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = Path.Combine(AppContext.BaseDirectory, AppConfig.FileName),
+                UseShellExecute = true
+            });
+        }
+        catch (Exception ex)
+        {
+            PathHelper.Log($"[Header] Error opening {AppConfig.FileName}: {ex.Message}");
+        }
     }
 
     private void OnPreviousGame()

@@ -243,7 +243,7 @@ public class UpdateBanner : ComponentBase, IDisposable
 
             // Give UI time to show "Installing" state
             await Task.Delay(500);
-            await UpdateService.InstallUpdateAsync(installerPath, silent: true, restartAfter: true);
+            await UpdateService.InstallUpdateAsync(installerPath, silent: true, restartAfterUpdate: true);
         }
         catch (Exception ex)
         {

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Zaltatec.Client.Core.Data;
 
 namespace RenneNo.Models;
 
@@ -16,6 +17,9 @@ public class GameLaunchToken
     [JsonPropertyName("playerId")]
     public string PlayerId { get; set; } = string.Empty;
     
+    [JsonPropertyName("hostKey")]
+    public HostKey HostKey { get; set; }
+
     [JsonPropertyName("gatewayUrl")]
     public string GatewayUrl { get; set; } = string.Empty;
     

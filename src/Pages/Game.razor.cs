@@ -344,7 +344,7 @@ public partial class Game : ComponentBase, IDisposable
 
     private void OnSessionStateChanged(SessionState newState)
     {
-        if (newState == SessionState.None)
+        if (newState == SessionState.Unauthenticated)
         {
             ReturnToLogin();
         }

@@ -72,7 +72,7 @@ public class GameSettings : ComponentBase, IDisposable
     /// </summary>
     private void OnSessionStateChanged(SessionState newState)
     {
-        if (newState == SessionState.LoggedOut)
+        if (newState == SessionState.Unauthenticated)
         {
             ReturnToLogin();
         }
@@ -340,11 +340,11 @@ public class GameSettings : ComponentBase, IDisposable
     /// Builds a fresh object on every render, filling gaps in CurrentBuild from Meta. For example,
     /// CurrentBuild.Id 0 with Meta.BuildId 7 gives Id 7.
     /// </summary>
-    private GalveTix.ClientModels.GameBuild? GetPatchNotesBuild()
+    private ZaltatecGames.ClientModels.GameBuild? GetPatchNotesBuild()
     {
         if (_gameData?.CurrentBuild != null)
         {
-            return new GalveTix.ClientModels.GameBuild
+            return new ZaltatecGames.ClientModels.GameBuild
             {
                 Id = _gameData.CurrentBuild.Id > 0 ? _gameData.CurrentBuild.Id : _gameData.Meta.BuildId,
                 GameId = _gameData.CurrentBuild.GameId > 0 ? _gameData.CurrentBuild.GameId : _gameData.Meta.GameId,
@@ -361,7 +361,7 @@ public class GameSettings : ComponentBase, IDisposable
         // placeholder version, notes and date.
         if (_gameData != null)
         {
-            return new GalveTix.ClientModels.GameBuild
+            return new ZaltatecGames.ClientModels.GameBuild
             {
                 Id = _gameData.Installation.BuildId > 0
                     ? _gameData.Installation.BuildId

@@ -207,7 +207,7 @@ namespace RenneNo.Pages
         /// </summary>
         private void OnSessionStateChanged(SessionState newState)
         {
-            if (newState == SessionState.Anonymous)
+            if (newState == SessionState.Unauthenticated)
             {
                 ReturnToLogin();
             }

@@ -119,7 +119,7 @@ namespace RenneNo.Pages
                 // Runs silently and may request elevation. Cancellation is treated as the
                 // permission prompt being declined and gets its own retry message. The state stays
                 // Installing meanwhile.
-                await _launcherUpdateService.InstallUpdateAsync(installerPath, silent: true, elevateIfNeeded: true);
+                await _launcherUpdateService.InstallUpdateAsync(installerPath, silent: true, restartAfterUpdate: true);
             }
             catch (OperationCanceledException)
             {

@@ -6,8 +6,8 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using GalveTix.ClientModels;
-using Paydirt.API;
+using ZaltatecGames.ClientModels;
+using Zaltatec.API;
 
 namespace RenneNo.Services
 {
@@ -136,17 +136,17 @@ namespace RenneNo.Services
         /// Chosen once in the constructor, so a host key not listed here throws
         /// NotImplementedException there and the client cannot be created.
         /// </summary>
-        private static string GetPreAuthTelemetryUrl(Paydirt.Client.Core.Data.HostKey hostKey)
+        private static string GetPreAuthTelemetryUrl(Zaltatec.Client.Core.Data.HostKey hostKey)
         {
             return hostKey switch
             {
-                Paydirt.Client.Core.Data.HostKey.LIVE_WEST =>
+                Zaltatec.Client.Core.Data.HostKey.LIVE_WEST =>
                     "https://download.launcher.example/analytics/analytics.dat",
-                Paydirt.Client.Core.Data.HostKey.STAGE_QA =>
+                Zaltatec.Client.Core.Data.HostKey.STAGE_QA =>
                     "https://stagecdn.launcher.example/analytics/analytics.dat",
-                Paydirt.Client.Core.Data.HostKey.LOCAL_DEV =>
+                Zaltatec.Client.Core.Data.HostKey.LOCAL_DEV =>
                     "https://devcdn.launcher.example/analytics/analytics.dat",
-                Paydirt.Client.Core.Data.HostKey.AWS_PROD =>
+                Zaltatec.Client.Core.Data.HostKey.AWS_PROD =>
                     "",
                 _ => throw new NotImplementedException($"Unhandled host key: {hostKey}")
             };
@@ -2162,7 +2162,7 @@ namespace RenneNo.Services
             });
         }
 
-        public async Task<Paydirt.API.APIResponse<List<GameMetadata>>?> FetchAvailableGamesAsync()
+        public async Task<Zaltatec.API.APIResponse<List<GameMetadata>>?> FetchAvailableGamesAsync()
         {
             var key = $"{nameof(FetchAvailableGamesAsync)}";
             return await MakeSingleRequestAsync(key, async () =>
@@ -2181,15 +2181,15 @@ namespace RenneNo.Services
                     if (!apiResponse.Succeeded)
                     {
                         return apiResponse.ErrorData != null
-                            ? new Paydirt.API.APIResponse<List<GameMetadata>>(apiResponse.Result, apiResponse.ResponseCode, apiResponse.ErrorData)
-                            : new Paydirt.API.APIResponse<List<GameMetadata>>(apiResponse.Result, apiResponse.ResponseCode);
+                            ? new Zaltatec.API.APIResponse<List<GameMetadata>>(apiResponse.Result, apiResponse.ResponseCode, apiResponse.ErrorData)
+                            : new Zaltatec.API.APIResponse<List<GameMetadata>>(apiResponse.Result, apiResponse.ResponseCode);
                     }
 
                     // A success with no body or no games gives a succeeded response with null
                     // data, not an empty list.
                     if (apiResponse.Data == null || apiResponse.Data.Games == null)
                     {
-                        return new Paydirt.API.APIResponse<List<GameMetadata>>(apiResponse.Result, apiResponse.ResponseCode);
+                        return new Zaltatec.API.APIResponse<List<GameMetadata>>(apiResponse.Result, apiResponse.ResponseCode);
                     }
 
                     // Only entries of type Content are returned, so system entries such as the
@@ -2198,7 +2198,7 @@ namespace RenneNo.Services
                         .Where(g => g.EntityType == GameEntityType.Content)
                         .ToList();
 
-                    return new Paydirt.API.APIResponse<List<GameMetadata>>(apiResponse.Result, apiResponse.ResponseCode, games);
+                    return new Zaltatec.API.APIResponse<List<GameMetadata>>(apiResponse.Result, apiResponse.ResponseCode, games);
                 }
                 catch (Exception ex)
                 {

@@ -1,7 +1,5 @@
 using RenneNo.Data.Runtime;
-using RenneNo.Extensions;
 using RenneNo.Models;
-using RenneNo.ViewModels;
 using System.IO.Pipes;
 
 namespace RenneNo.Services;

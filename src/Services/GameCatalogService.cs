@@ -69,7 +69,7 @@ public class GameCatalogService : IGameCatalogService
             
             // Unlike the other fetch methods this expects one shape only; a JsonException here is
             // caught by the general handler below and yields an empty list.
-            var result = JsonSerializer.Deserialize<GameListResponse>(responseContent, JsonHelper.DefaultOptions);
+            var result = Json.Deserialize<GameListResponse>(responseContent);
 
             // A body of "null" or one without a games array is treated the same as a failed
             // request.
@@ -81,7 +81,7 @@ public class GameCatalogService : IGameCatalogService
             }
 
             // Filter to only include Games (EntityType == Game)
-            var filteredGames = result.Games.Where(g => g.EntityType == GameEntityType.Game).ToList();
+            var filteredGames = result.Games.Where(g => g.EntityType == GameEntityType.Content).ToList();
             // Counted only for the log, e.g. 12 entries with 10 games logs "filtered out 2".
             var filteredOut = result.Games.Count - filteredGames.Count;
 
@@ -420,24 +420,6 @@ public class GameCatalogService : IGameCatalogService
     }
 
     // Helper response models to handle gateway response shapes robustly
-    private class NotificationsResponse
-    {
-        public List<Notification>? Notifications { get; set; }
-        public int? Count { get; set; }
-    }
-
-    private class ReviewsResponse
-    {
-        public List<Review>? Reviews { get; set; }
-        public int? Count { get; set; }
-    }
-
-    private class MediaResponse
-    {
-        public List<Media>? Media { get; set; }
-        public int? Count { get; set; }
-    }
-
     private class AchievementsResponse
     {
         public List<Achievement>? Achievements { get; set; }
@@ -452,7 +434,7 @@ public class GameCatalogService : IGameCatalogService
     {
         try
         {
-            result = JsonSerializer.Deserialize<T>(json, JsonHelper.DefaultOptions);
+            result = Json.Deserialize<T>(json);
             return result != null;
         }
         catch (JsonException ex)

@@ -586,7 +586,7 @@ namespace RenneNo.Services
         private async Task<string?> GetUserPreferredGameInstallationDirectory(GameData gameData)
         {
             // Compose installDir under a base folder defined in settings and /{gameFolder}
-            var userSettings = await SettingsService.LoadSettingsAsync(createNewIfNotFound: false);
+            var userSettings = await SettingsService.LoadSettingsAsync(forceReload: false);
             var baseFolder = userSettings.GameInstallationDirectory;
             if (string.IsNullOrWhiteSpace(baseFolder))
                 return null;

@@ -1,8 +1,7 @@
 using RenneNo.Services;
 using RenneNo.Services.States;
-using Paydirt.Client.Core.Data;
-using Paydirt.Client.Core;
-using Paydirt.Api;
+using Zaltatec.Client.Core.Data;
+using Zaltatec.API;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
@@ -235,12 +234,12 @@ public class GameLauncherService : IGameLauncherService
 
             var launchToken = new GameLaunchToken
             {
-                accessToken = SessionService.AccessToken,
-                refreshToken = SessionService.RefreshToken,
-                playerId = SessionService.PlayerId,
-                hostKey = appConfig.ServerKey,
-                gatewayUrl = gatewayUrl,
-                timestamp = DateTime.UtcNow.ToString("O")
+                AccessToken = SessionService.AccessToken,
+                RefreshToken = SessionService.RefreshToken,
+                PlayerId = SessionService.PlayerId,
+                HostKey = appConfig.ServerKey,
+                GatewayUrl = gatewayUrl,
+                Timestamp = DateTime.UtcNow.ToString("O")
             };
 
             // Store in shared folder using atomic write (temp file + rename)

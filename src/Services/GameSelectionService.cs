@@ -1,9 +1,9 @@
 using RenneNo.Models;
 using RenneNo.Data.Serialized;
-using PaydirtGames.ClientModels;
+using ZaltatecGames.ClientModels;
 using System.Diagnostics;
 using RenneNo.Services.States;
-using Paydirt.API;
+using Zaltatec.API;
 using System.Collections.Generic;
 
 namespace RenneNo.Services

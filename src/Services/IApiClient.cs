@@ -1,4 +1,4 @@
-using GalveTix.ClientModels;
+using ZaltatecGames.ClientModels;
 using RenneNo.API.Payloads;
 using RenneNo.Models;
 
@@ -11,6 +11,8 @@ namespace RenneNo.Services
     /// choices, as it also does some initial request preparation by accessing the Launcher
     /// configuration and session service. This service can also eliminate duplicate requests
     /// by serializing multiple instances.
+    /// Every method is asynchronous; the DateTime parameters are optional, so callers may leave
+    /// them unset.
     /// </summary>
     public interface IApiClient
     {
@@ -26,6 +28,8 @@ namespace RenneNo.Services
 
         /// <summary>
         /// Add play time to the game_player tracking record.
+        /// sessionSeconds is the length of one play session, so a 90-minute session is passed as
+        /// 5400.
         /// </summary>
         Task<GamePlayer?> AddPlayTimeAsync(long gameId, long sessionSeconds, DateTime? endedAt = null);
 
@@ -41,8 +45,10 @@ namespace RenneNo.Services
 
         /// <summary>
         /// Fetch all available games from the central catalog.
+        /// Unlike most calls, this one returns the APIResponse wrapper, so callers get the response
+        /// itself and not only the game list.
         /// </summary>
-        Task<Paydirt.API.APIResponse<List<GameMetadata>>?> FetchAvailableGamesAsync();
+        Task<Zaltatec.API.APIResponse<List<GameMetadata>>?> FetchAvailableGamesAsync();
 
         /// <summary>
         /// Fetch all media items for a specific game catalog entry.
@@ -96,6 +102,7 @@ namespace RenneNo.Services
 
         /// <summary>
         /// Refresh tokens for the currently stored session.
+        /// Returns new credentials; the caller has to pass them on to the session service.
         /// </summary>
         Task<SessionCredentials?> RefreshTokenAsync();
 
@@ -107,15 +114,17 @@ namespace RenneNo.Services
         /// <summary>
         /// Submit a password reset request using email.
         /// </summary>
-        Task<Paydirt.API.APIResponse> RequestPasswordResetAsync(string email);
+        Task<Zaltatec.API.APIResponse> RequestPasswordResetAsync(string email);
 
         /// <summary>
         /// Complete a password reset using token and new password.
         /// </summary>
-        Task<Paydirt.API.APIResponse> ResetPasswordAsync(string token, string newPassword);
+        Task<Zaltatec.API.APIResponse> ResetPasswordAsync(string token, string newPassword);
 
         /// <summary>
         /// Submit launcher pre-auth telemetry (GET request without authentication).
+        /// Takes plain string pairs rather than a TelemetryEvent, so it can run before a player has
+        /// signed in.
         /// </summary>
         Task<bool> SubmitPreAuthTelemetryAsync(Dictionary<string, string> telemetryData);
 
@@ -137,6 +146,6 @@ namespace RenneNo.Services
         /// <summary>
         /// Validate a password reset token before showing reset UI.
         /// </summary>
-        Task<Paydirt.API.APIResponse<Data.Runtime.PasswordResetTokenState>> ValidatePasswordResetTokenAsync(string token);
+        Task<Zaltatec.API.APIResponse<Data.Runtime.PasswordResetTokenState>> ValidatePasswordResetTokenAsync(string token);
     }
 }

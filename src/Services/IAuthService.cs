@@ -16,7 +16,7 @@ public interface IAuthService
     /// <summary>
     /// Login with username/email and password
     /// </summary>
-    Task<LoginResult> LoginAsync(string username, string password);
+    Task<AuthResult> LoginAsync(string username, string password);
 
     /// <summary>
     /// Register a new player account

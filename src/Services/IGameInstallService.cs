@@ -48,6 +48,6 @@ namespace RenneNo.Services
         /// <summary>
         /// Returns whether the uninstall succeeded, together with a message string.
         /// </summary>
-        Task<(bool, string)> Uninstall();
+        Task<(bool Success, string Message)> Uninstall();
     }
 }

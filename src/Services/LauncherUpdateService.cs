@@ -1,11 +1,9 @@
 using System.Reflection;
-using CommunityToolkit.Maui.Core;
 using Microsoft.AspNetCore.WebUtilities;
 using ZaltatecGames.ClientModels;
 using RenneNo.Models;
 using RenneNo.Services.States;
 using RenneNo.Utils;
-using Zaltatec.Client.Core;
 
 namespace RenneNo.Services;
 

@@ -1,4 +1,3 @@
-using Zaltatec.Client.Core;
 using Zaltatec.Client.Core.Data;
 using System;
 using System.IO;
@@ -30,13 +29,13 @@ namespace RenneNo.Services
             return path;
         }
         /// <summary>
-        /// Production maps to "Game". Other values append the enum name after a hyphen, giving each
+        /// LIVE_WEST (production) maps to "Game". Other values append the enum name after a hyphen, giving each
         /// environment its own folder.
         /// </summary>
         public static string GetGameDataDirectory(HostKey environment)
         {
             string environmentName = "Game";
-            if (environment != HostKey.Production)
+            if (environment != HostKey.LIVE_WEST)
             {
                 environmentName += $"-{environment}";
             }

@@ -109,7 +109,7 @@ namespace RenneNo.Services
             string filename = "session";
             // Production uses "session.dat". Other hosts get "session-{environmentId}.dat", so
             // each environment keeps its own session.
-            if (appConfig.ServerKey != Zaltatec.Client.Core.Data.HostKey.Prod)
+            if (appConfig.ServerKey != Zaltatec.Client.Core.Data.HostKey.LIVE_WEST)
             {
                 var environmentId = appConfig.GetEnvironmentId();
                 filename += $"-{environmentId}";

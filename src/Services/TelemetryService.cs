@@ -1,4 +1,4 @@
-using Paydirt.Api;
+using Zaltatec.API;
 using RenneNo.Models;
 using RenneNo.Services;
 using System;
