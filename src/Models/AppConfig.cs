@@ -12,6 +12,10 @@ public class AppConfig
 
     public string? GatewayUrl { get; set; }
     public HostKey ServerKey { get; set; } = HostKey.LIVE_WEST;
+    /// <summary>
+    /// Where pre-auth telemetry goes instead of the host key's analytics address, when set.
+    /// </summary>
+    public string? PreAuthTelemetryUrl { get; set; }
 
     /// <summary>
     /// A missing or unreadable file gives the defaults: the production key and AppConstants.GatewayUrl.

@@ -38,7 +38,7 @@ namespace RenneNo.Services
             _profileDataModel = profileDataModel;
             _sessionService = sessionService;
             _baseUrl = appConfig.GetGatewayUrl().TrimEnd('/');
-            _preAuthTelemetryUrl = GetPreAuthTelemetryUrl(appConfig.ServerKey);
+            _preAuthTelemetryUrl = appConfig.PreAuthTelemetryUrl ?? GetPreAuthTelemetryUrl(appConfig.ServerKey);
             _pendingRequests = new ConcurrentDictionary<string, Lazy<Task<object>>>();
             // The shared client's own timeout is switched off because every call carries its own
             // deadline: 60 seconds for API calls and 2 hours for build downloads. A finite client

@@ -284,6 +284,13 @@ secured.MapPost("/telemetry", (HttpContext http, TelemetryRequest request) =>
     return Results.NoContent();
 });
 
+// The pre-auth analytics beacon (app start, clicks before sign-in): its fields come as the query.
+app.MapGet("/analytics/analytics.dat", (HttpContext http) =>
+{
+    Console.WriteLine($"[gateway] Pre-auth telemetry: {string.Join(' ', http.Request.Query.Select(q => $"{q.Key}={q.Value}"))}");
+    return Results.NoContent();
+});
+
 #endregion
 
 #region Downloads
