@@ -650,6 +650,7 @@ namespace RenneNo.Services
                 // gone, so the record matches the disk.
                 gameData.Installation.Path = string.Empty;
                 gameData.Installation.BuildId = 0;
+                SetGameInstallationState(gameData, GameInstallationState.NotInstalled);
                 await SaveLocalGameInstallationDataAsync(gameData.Meta.GameId, gameData.Installation);
 
                 return (true, "Uninstall complete.");

@@ -303,10 +303,14 @@ app.MapGet("/downloads/{buildId:long}/{fileName}", (long buildId, string fileNam
     return Results.File(download.Content, download.ContentType, download.FileName);
 });
 
-app.MapGet("/media/{**path}", (string path) =>
-    path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)
+// The launcher page, on another origin, fetches media to save it (downloadUtils.downloadFile).
+app.MapGet("/media/{**path}", (HttpResponse response, string path) =>
+{
+    response.Headers.AccessControlAllowOrigin = "*";
+    return path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)
         ? Results.File(Downloads.BlankPng, "image/png")
-        : Results.NotFound());
+        : Results.NotFound();
+});
 
 #endregion
 
