@@ -5,7 +5,7 @@ namespace RenneNo.Models;
 /// </summary>
 public class UserSettings
 {
-    public string GameInstallationDirectory { get; set; } = string.Empty;
+    public string? GameInstallationDirectory { get; set; }
     public long? LastSelectedGameId { get; set; }
     public bool MasterBackgroundSoundsEnabled { get; set; } = true;
     public double MasterVolume { get; set; } = 0.5;

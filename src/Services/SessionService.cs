@@ -52,8 +52,8 @@ namespace RenneNo.Services
             _sessionPath = GetSessionPath(appConfig);
             _credentials = ReadCredentialsFromDisk(_sessionPath);
             // Assigned directly rather than through State, so no StateChanged is raised during
-            // construction. A readable session file alone counts as signed in.
-            _state = _credentials != null ? SessionState.Authenticated : SessionState.Unauthenticated;
+            // construction. A readable session file starts Unverified until the start page verifies it.
+            _state = _credentials != null ? SessionState.Unverified : SessionState.Unauthenticated;
         }
 
         public void EndSession()
