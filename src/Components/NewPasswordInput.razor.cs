@@ -42,21 +42,7 @@ public class NewPasswordInput : ComponentBase
     /// The rule the login page hints at: after trimming, at least 8 characters, with at least one
     /// letter and one digit.
     /// </summary>
-    public bool IsPasswordValid()
-    {
-        if (string.IsNullOrWhiteSpace(_password)) return false;
-        var trimmed = _password.Trim();
-        if (trimmed.Length < 8) return false;
-        var hasLetter = false;
-        var hasDigit = false;
-        foreach (var c in trimmed)
-        {
-            if (char.IsLetter(c)) hasLetter = true;
-            else if (char.IsDigit(c)) hasDigit = true;
-            if (hasLetter && hasDigit) return true;
-        }
-        return false;
-    }
+    public bool IsPasswordValid() => Pages.Login.IsPasswordValid(_password);
 
     /// <summary>
     /// Compares both fields exactly as typed.

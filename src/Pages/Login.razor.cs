@@ -194,7 +194,7 @@ public class Login : ComponentBase
     /// characters, with at least one letter and one digit. "abc12345" passes. "abcdefgh" fails for
     /// lack of a digit. "  abc123  " trims to 6 characters and fails.
     /// </summary>
-    private static bool IsPasswordValid(string password)
+    internal static bool IsPasswordValid(string password)
     {
         if (string.IsNullOrWhiteSpace(password)) return false;
         var trimmed = password.Trim();
