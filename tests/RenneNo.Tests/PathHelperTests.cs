@@ -4,7 +4,7 @@ using Zaltatec.Client.Core.Data;
 namespace RenneNo.Tests;
 
 /// <summary>
-/// PathHelper writes under the user's real data folder; folders these tests create there are removed.
+/// PathHelper writes under the data folder of the test run (GatewayFixture); folders these tests create there are removed.
 /// </summary>
 public class PathHelperTests
 {
