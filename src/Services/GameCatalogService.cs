@@ -419,13 +419,6 @@ public class GameCatalogService : IGameCatalogService
         }
     }
 
-    // Helper response models to handle gateway response shapes robustly
-    private class AchievementsResponse
-    {
-        public List<Achievement>? Achievements { get; set; }
-        public int? Count { get; set; }
-    }
-
     /// <summary>
     /// Returns true only when a non-null value was produced; a JSON body of "null" gives false
     /// without logging.
