@@ -374,6 +374,7 @@ namespace RenneNo.Services
                     // cannot be sent a second time. The new message also picks up the token that
                     // the refresh just stored.
                     request = CreateAuthenticatedRequest(requestFactory);
+                    response.Dispose();
                     response = await HttpSendWithDefaultTimeoutAsync(request);
                     return response;
                 }
@@ -862,7 +863,7 @@ namespace RenneNo.Services
             {
                 PathHelper.Log($"[ApiClient] [Request {request.Method}] {request.RequestUri}");
 
-                var httpResponse = await _httpClient.SendAsync(request, timeoutCts.Token);
+                using var httpResponse = await _httpClient.SendAsync(request, timeoutCts.Token);
                 // The body is parsed before the response line is logged, so the log entry is
                 // written only after the content has been read.
                 var apiResponse = await ParseResponseAsync(httpResponse);
@@ -911,7 +912,7 @@ namespace RenneNo.Services
             {
                 PathHelper.Log($"[ApiClient] [Request {request.Method}] {request.RequestUri}");
 
-                var httpResponse = await _httpClient.SendAsync(request, timeoutCts.Token);
+                using var httpResponse = await _httpClient.SendAsync(request, timeoutCts.Token);
                 var apiResponse = await ParseResponseAsync<T>(httpResponse);
 
                 var status = httpResponse.IsSuccessStatusCode ? "Success" : "Error";
@@ -1324,7 +1325,7 @@ namespace RenneNo.Services
                 {
                     var url = _baseUrl + "/api/players/me";
 
-                    var response = await MakeAuthenticatedRequestWithRetry(() =>
+                    using var response = await MakeAuthenticatedRequestWithRetry(() =>
                     {
                         return new HttpRequestMessage(HttpMethod.Get, url);
                     });
@@ -1534,7 +1535,7 @@ namespace RenneNo.Services
                     Username = username,
                     Password = password,
                     DisplayName = displayName,
-                    DateOfBirth = dateOfBirth.ToString("yyyy-MM-dd"),
+                    DateOfBirth = dateOfBirth.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                     DeviceId = device.DeviceId
                 };
 
@@ -1627,11 +1628,12 @@ namespace RenneNo.Services
                     telemetryData["sourceVersion"] = LauncherBuildInfoProvider.GetCurrent().VersionString;
 
                     // Every pair is appended to the URL as a query parameter. This call uses no
-                    // session token and no per-call deadline.
+                    // session token, and the default API deadline.
                     var queryParams = QueryHelpers.AddQueryString(_preAuthTelemetryUrl, telemetryData);
                     
+                    using var timeoutCts = new CancellationTokenSource(DefaultApiTimeout);
                     using var request = new HttpRequestMessage(HttpMethod.Get, queryParams);
-                    using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+                    using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
                     
                     return response?.IsSuccessStatusCode == true;
                 }

@@ -110,8 +110,10 @@ namespace RenneNo.Services
         {
             // Only the first non-blank serial is used when a class returns several objects.
             using var searcher = new ManagementObjectSearcher($"SELECT SerialNumber FROM {className}");
-            foreach (ManagementBaseObject obj in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementBaseObject obj in results)
             {
+                using var current = obj;
                 string? raw = obj?["SerialNumber"]?.ToString();
 
                 raw = raw?.Trim();

@@ -293,8 +293,8 @@ namespace RenneNo.Services
                 }
 
                 // Installation.Path holds the executable path, not the folder.
-                // GetInstallationDirectoryAsync and the uninstall step take the folder as this
-                // file's parent directory.
+                // GetInstallationDirectoryAsync, which the uninstall step uses, finds the folder
+                // from it.
                 gameData.Installation.Path = exePath;
                 gameData.Installation.BuildId = buildId;
 
@@ -512,9 +512,14 @@ namespace RenneNo.Services
             var gameInstallationData = await LoadLocalGameInstallationDataAsync(gameId);
             if (gameInstallationData != null)
             {
-                // The install folder is the parent of the stored executable path. Null is returned
-                // when that parent is empty or no longer exists.
+                // The install folder is the game's folder under the settings' or the default base
+                // when it holds the stored executable (which may lie in a subfolder), else the
+                // executable's parent. Null is returned when that folder is empty or no longer exists.
                 var installDir = Path.GetDirectoryName(gameInstallationData.Path);
+                var gameData = GameSelectionService.GetGame(gameId);
+                if (gameData != null)
+                    installDir = new[] { await GetUserPreferredGameInstallationDirectory(gameData), GetDefaultGameInstallationDirectory(gameData) }
+                        .FirstOrDefault(dir => dir != null && gameInstallationData.Path.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) ?? installDir;
                 if (!string.IsNullOrWhiteSpace(installDir) && Directory.Exists(installDir))
                 {
                     return installDir;
@@ -632,7 +637,7 @@ namespace RenneNo.Services
 
             try
             {
-                var installDir = Path.GetDirectoryName(gameData.Installation.Path);
+                var installDir = await GetInstallationDirectoryAsync(gameData.Meta.GameId);
                 if (!string.IsNullOrWhiteSpace(installDir) && Directory.Exists(installDir))
                 {
                     try

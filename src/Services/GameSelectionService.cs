@@ -49,19 +49,27 @@ namespace RenneNo.Services
             get => _currentGame;
             private set
             {
-                if (_currentGame != value)
+                // The polling refresh sets the selection too, so the swap is made under the lock and
+                // GameChanged is raised after it.
+                var changed = false;
+                using (_gamesLock.EnterScope())
                 {
-                    // The handler moves with the selection, so only the selected game's Changed
-                    // raises GameDataChanged.
-                    _currentGame?.Changed -= OnGameDataChanged;
-                    _currentGame = value;
-                    _currentGame?.Changed += OnGameDataChanged;
-                    GameChanged?.Invoke(this, _currentGame);
+                    if (_currentGame != value)
+                    {
+                        // The handler moves with the selection, so only the selected game's Changed
+                        // raises GameDataChanged.
+                        _currentGame?.Changed -= OnGameDataChanged;
+                        _currentGame = value;
+                        _currentGame?.Changed += OnGameDataChanged;
+                        changed = true;
+                    }
                 }
+                if (changed)
+                    GameChanged?.Invoke(this, value);
             }
         }
 
-        public int NumberOfAvailableGames => _availableGames.Count;
+        public int NumberOfAvailableGames { get { using (_gamesLock.EnterScope()) return _availableGames.Count; } }
 
         public event EventHandler<GameData>? GameChanged;
         public event EventHandler<GameData>? GameDataChanged;
@@ -101,13 +109,17 @@ namespace RenneNo.Services
                 // never starts against an empty catalogue.
                 EvaluateUpdateConditions();
 
-                // Subscribe to login/logout events
+                // Subscribe to login/logout events. Each handler is removed first, as this runs
+                // again after a sign-out.
+                _sessionService.StateChanged -= OnSessionServiceStateChanged;
                 _sessionService.StateChanged += OnSessionServiceStateChanged;
 
                 // Subscribe to install events
+                _installService.StateChanged -= OnInstallServiceStateChanged;
                 _installService.StateChanged += OnInstallServiceStateChanged;
 
                 // Subscribe to launch events
+                _launcherService.GameStateChanged -= OnGameStateChanged;
                 _launcherService.GameStateChanged += OnGameStateChanged;
 
                 // This flag is set last, inside the lock. A concurrent caller therefore waits for
@@ -133,6 +145,7 @@ namespace RenneNo.Services
             Console.WriteLine($"[GameSelection] Starting periodic update loop with interval of {RefreshIntervalMinutes} minutes");
 
             _updateCts = new CancellationTokenSource();
+            var token = _updateCts.Token;
             // The loop runs detached. StopPollingForUpdates cancels and disposes this source, and
             // every Task.Delay inside takes its token, so stopping ends the loop at its next
             // await.
@@ -153,7 +166,7 @@ namespace RenneNo.Services
                         if (timeSinceLastFetch < interval)
                         {
                             var remaining = interval - timeSinceLastFetch;
-                            await Task.Delay(remaining, _updateCts.Token);
+                            await Task.Delay(remaining, token);
                         }
                     }
 
@@ -166,7 +179,7 @@ namespace RenneNo.Services
                         bool success = false;
                         try
                         {
-                            success = await RefreshGamesAsync(_updateCts.Token);
+                            success = await RefreshGamesAsync(token);
                         }
                         catch (OperationCanceledException)
                         {
@@ -184,7 +197,7 @@ namespace RenneNo.Services
 
                             // After a success the loop sleeps a full interval. Cancelling the
                             // token is the only way out of this loop.
-                            await Task.Delay(interval, _updateCts.Token);
+                            await Task.Delay(interval, token);
                             continue;
                         }
 
@@ -197,7 +210,7 @@ namespace RenneNo.Services
                         // The delay grows by 1000 ms per failure and stays at 10000 ms from the
                         // tenth delayed retry onward.
                         retryDelayMilliseconds = Math.Min(retryDelayMilliseconds + 1000, 10000);
-                        await Task.Delay(retryDelayMilliseconds, _updateCts.Token);
+                        await Task.Delay(retryDelayMilliseconds, token);
                     }
                 }
                 catch (OperationCanceledException)
@@ -205,7 +218,7 @@ namespace RenneNo.Services
                     Console.WriteLine("[GameSelection] Update loop cancelled");
                     throw;
                 }
-            }, _updateCts.Token);
+            }, token);
         }
 
         private void StopPollingForUpdates()
@@ -222,11 +235,11 @@ namespace RenneNo.Services
 
         private void RestartPollingForUpdates()
         {
-            // Stopping first discards the old source, so the start below creates a new loop. It
-            // begins by waiting out the rest of the interval measured from the newly selected
-            // game's last fetch.
+            // Stopping first discards the old source, so a start below creates a new loop, when
+            // the session, install and launch conditions allow one. It begins by waiting out the
+            // rest of the interval measured from the newly selected game's last fetch.
             StopPollingForUpdates();
-            StartPollingForUpdates();
+            EvaluateUpdateConditions();
         }
         #endregion
 
@@ -291,6 +304,7 @@ namespace RenneNo.Services
             Console.WriteLine($"[GameSelection] ✅ Received {response.Data.Count} games from server");
 
             // Remove games that are no longer available
+            using (_gamesLock.EnterScope())
             foreach (var gameId in _availableGames.Keys)
             {
                 // Ids missing from the server response are dropped before the selection is
@@ -410,7 +424,8 @@ namespace RenneNo.Services
 
                     // A new GameUpdateData stamps the current time, which the polling loop reads
                     // to decide how long to wait.
-                    _availableGames[gameData.Meta.GameId] = new GameUpdateData(gameData);
+                    using (_gamesLock.EnterScope())
+                        _availableGames[gameData.Meta.GameId] = new GameUpdateData(gameData);
 
                     Console.WriteLine($"[GameSelection] ✅ Successfully processed game: {gameData.Meta.Name}");
                 }
@@ -707,7 +722,8 @@ namespace RenneNo.Services
         private void ResetSelectionState()
         {
             CurrentGame = null;
-            _availableGames = new Dictionary<long, GameUpdateData>();
+            using (_gamesLock.EnterScope())
+                _availableGames = new Dictionary<long, GameUpdateData>();
             _initialized = false;
         }
         #endregion
@@ -719,7 +735,10 @@ namespace RenneNo.Services
             if (gameId <= 0)
                 throw new ArgumentException($"Invalid gameId: {gameId}", nameof(gameId));
 
-            if (!_availableGames.TryGetValue(gameId, out var updateData))
+            GameUpdateData? updateData;
+            using (_gamesLock.EnterScope())
+                _availableGames.TryGetValue(gameId, out updateData);
+            if (updateData == null)
             {
                 Console.WriteLine($"[GameSelection] GetGame: Game {gameId} not found in AvailableGames");
                 return null;
@@ -737,7 +756,10 @@ namespace RenneNo.Services
             if (CurrentGame?.Meta.GameId == gameId)
                 return;
 
-            if (!_availableGames.TryGetValue(gameId, out var updateData))
+            GameUpdateData? updateData;
+            using (_gamesLock.EnterScope())
+                _availableGames.TryGetValue(gameId, out updateData);
+            if (updateData == null)
             {
                 Console.WriteLine($"[GameSelection] SelectGame: Game {gameId} not found in AvailableGames");
                 return;
@@ -778,7 +800,9 @@ namespace RenneNo.Services
             // With zero or one game, navigation does nothing.
             if (NumberOfAvailableGames <= 1) return;
 
-            var gameIds = _availableGames.Keys.ToList();
+            List<long> gameIds;
+            using (_gamesLock.EnterScope())
+                gameIds = _availableGames.Keys.ToList();
             // Order follows the dictionary's key order. With no current game, an index of -1 makes
             // the next game index 0.
             var currentIndex = CurrentGame != null ? gameIds.IndexOf(CurrentGame.Meta.GameId) : -1;
@@ -790,7 +814,9 @@ namespace RenneNo.Services
         {
             if (NumberOfAvailableGames <= 1) return;
 
-            var gameIds = _availableGames.Keys.ToList();
+            List<long> gameIds;
+            using (_gamesLock.EnterScope())
+                gameIds = _availableGames.Keys.ToList();
             var count = gameIds.Count;
             var currentIndex = CurrentGame != null ? gameIds.IndexOf(CurrentGame.Meta.GameId) : 0;
             if (currentIndex < 0) currentIndex = 0;
@@ -817,6 +843,8 @@ namespace RenneNo.Services
         // Concurrency and lifecycle
         private readonly SemaphoreSlim _initializeLock;
         private bool _initialized;
+        // Guards _availableGames and the selection, which the UI and the polling refresh share.
+        private readonly Lock _gamesLock = new();
 
         // State
         private GameData? _currentGame;

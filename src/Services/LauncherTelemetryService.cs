@@ -95,7 +95,7 @@ public class LauncherTelemetryService : ILauncherTelemetryService
 
         // Only reached when no usable PlayerId exists or AccountId is already a non-empty value;
         // the token claim is then the last source for the account id.
-        if (!telemetryEvent.AccountId.HasValue)
+        if (!telemetryEvent.AccountId.HasValue || telemetryEvent.AccountId == Guid.Empty)
         {
             telemetryEvent.AccountId = TryGetAccountIdFromAccessToken(session.AccessToken);
         }

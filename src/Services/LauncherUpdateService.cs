@@ -116,12 +116,13 @@ public class LauncherUpdateService : ILauncherUpdateService
         
         Console.WriteLine($"[{nameof(LauncherUpdateService)}] Starting update polling with interval of {UpdateCheckIntervalMinutes} minutes");
         _updateCts = new CancellationTokenSource();
+        var token = _updateCts.Token;
 
         _ = Task.Run(async () =>
         {
             try
             {
-                while (!_updateCts.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     if (_lastCheckTime.HasValue)
                     {
@@ -130,18 +131,18 @@ public class LauncherUpdateService : ILauncherUpdateService
                         
                         if(lastCheck < interval)
                         {
-                            await Task.Delay(interval - lastCheck, _updateCts.Token);
+                            await Task.Delay(interval - lastCheck, token);
                         }
                     }
                     
-                    await CheckForUpdateAsync(_updateCts.Token);
+                    await CheckForUpdateAsync(token);
                 }
             }
             catch (OperationCanceledException)
             {
                 Console.WriteLine($"[{nameof(LauncherUpdateService)}] Update polling cancelled");
             }
-        }, _updateCts.Token);
+        }, token);
     }
 
     /// <summary>
@@ -182,6 +183,8 @@ public class LauncherUpdateService : ILauncherUpdateService
         try
         {
             StatusChanged?.Invoke(this, ILauncherUpdateService.Status.CheckingForUpdate);
+            // Set before the calls, so a failed check also waits out the interval.
+            _lastCheckTime = DateTime.UtcNow;
 
             // Get the launcher metadata directly from the API
             Console.WriteLine($"[{nameof(LauncherUpdateService)}] Checking for launcher update (version: {CurrentVersionString}, build id: {CurrentBuildId})");
@@ -249,9 +252,6 @@ public class LauncherUpdateService : ILauncherUpdateService
                 }
             }
 
-            // Update the last check time
-            _lastCheckTime = DateTime.UtcNow;
-
             // Log update decision
             Console.WriteLine($"[{nameof(LauncherUpdateService)}] Current: version={CurrentVersionString}, buildId={currentBuildId}");
             Console.WriteLine($"[{nameof(LauncherUpdateService)}] Server: version={serverVersion}, buildId={serverBuildId}");
@@ -284,7 +284,6 @@ public class LauncherUpdateService : ILauncherUpdateService
         {
             PathHelper.Log($"[LauncherUpdateService] Error checking for updates: {ex.Message}");
             StatusChanged?.Invoke(this, ILauncherUpdateService.Status.Error);
-            throw;
         }
     }
 
@@ -355,7 +354,8 @@ public class LauncherUpdateService : ILauncherUpdateService
                 var dotIndex = buildIdStr.IndexOf('.');
                 var actualBuildIdStr = dotIndex > 0 ? buildIdStr.Substring(0, dotIndex) : buildIdStr;
                 
-                if (int.TryParse(actualBuildIdStr, out var buildId))
+                // A four-part base already has a revision, and keeps it.
+                if (int.TryParse(actualBuildIdStr, out var buildId) && baseVersion.Count(c => c == '.') < 3)
                 {
                     return $"{baseVersion}.{actualBuildIdStr}";
                 }

@@ -176,16 +176,24 @@ namespace RenneNo.Services
                     PathHelper.Log("Outdated token cache found. Attempting to migrate exisiting data to new system.");
 
                     // The legacy file is deleted before its contents are parsed, so migration
-                    // reads it at most once.
-                    var jsonText = File.ReadAllText(legacyPath);
-                    File.Delete(legacyPath);
-                    var legacyCredentials = Json.Deserialize<SessionCredentials>(jsonText);
-                    if (legacyCredentials != null) {
-                        // Re-saved encrypted under the new path, so later starts take the first
-                        // branch.
-                        WriteCredentialsToDisk(legacyCredentials, sessionPath);
-                        return legacyCredentials; 
-                    }                                      
+                    // reads it at most once. A file that cannot be read or parsed is logged and
+                    // gives no session.
+                    try
+                    {
+                        var jsonText = File.ReadAllText(legacyPath);
+                        File.Delete(legacyPath);
+                        var legacyCredentials = Json.Deserialize<SessionCredentials>(jsonText);
+                        if (legacyCredentials != null) {
+                            // Re-saved encrypted under the new path, so later starts take the first
+                            // branch.
+                            WriteCredentialsToDisk(legacyCredentials, sessionPath);
+                            return legacyCredentials; 
+                        }                                      
+                    }
+                    catch
+                    {
+                        PathHelper.Log("Failed to read legacy credential file.");
+                    }
                 }
             }
 

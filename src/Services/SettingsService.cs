@@ -18,6 +18,9 @@ namespace RenneNo.Services
 
         public UserSettings? CachedSettings { get; private set; }
 
+        // The player whose settings are cached.
+        private string? _cachedPlayerId;
+
         public SettingsService(ISessionService sessionService)
         {
             _sessionService = sessionService;
@@ -32,8 +35,8 @@ namespace RenneNo.Services
         public async Task<UserSettings> LoadSettingsAsync(bool forceReload = false)
         {
             // The cached instance itself is returned, so callers share it and see each other's
-            // changes.
-            if (CachedSettings != null && !forceReload)
+            // changes, while the same player is signed in.
+            if (CachedSettings != null && !forceReload && _cachedPlayerId == _sessionService.PlayerId)
             {
                 Console.WriteLine("[SettingsService] Returning cached settings");
                 return CachedSettings;
@@ -41,6 +44,7 @@ namespace RenneNo.Services
 
             // Throws when no player is signed in; callers must check the session before loading.
             var settingsPath = GetSettingsPath() ?? throw new InvalidOperationException("Cannot load settings: user is not authenticated or PlayerId is null.");
+            _cachedPlayerId = _sessionService.PlayerId;
 
             Console.WriteLine($"[SettingsService] Loading settings from disk (forceReload: {forceReload})");
 
@@ -108,6 +112,7 @@ namespace RenneNo.Services
             // The cache is updated before the write. If the write throws, the cache holds settings
             // that were never saved.
             CachedSettings = settings;
+            _cachedPlayerId = _sessionService.PlayerId;
 
             var json = Json.Serialize(settings);
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
@@ -50,6 +51,15 @@ public class AccountJobTests(GatewayFixture gateway) : LauncherTest(gateway)
         var again = Register($"r{id}@example.com", $"S{id}");
         again.WaitForAssertion(() => Assert.Equal("Email address is already in use.", again.Find(".error-message").TextContent), Wait);
         Assert.False(Session.IsAuthenticated);
+    }
+
+    [Fact]
+    public async Task Job04_BirthDateIsSentInTheGregorianCalendarWhateverTheCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { await NewPlayerAsync(); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
@@ -109,6 +119,19 @@ public class AccountJobTests(GatewayFixture gateway) : LauncherTest(gateway)
         // The first start still holds the signed-out tokens: the gateway refuses them.
         Assert.Null(await Api.GetPlayerProfileAsync());
         Assert.False(Session.IsAuthenticated);
+    }
+
+    [Fact]
+    public void Job07_UnreadableLegacySessionFileStartsSignedOut()
+    {
+        Session.EndSession();
+        var legacy = Path.Combine(PathHelper.GetLauncherDataDirectory(), "session-local_dev.json");
+        File.WriteAllText(legacy, "not a session");
+
+        using var restart = MauiProgram.CreateMauiApp();
+
+        Assert.Equal(SessionState.Unauthenticated, restart.Services.GetRequiredService<ISessionService>().State);
+        Assert.False(File.Exists(legacy));
     }
 
     [Fact]

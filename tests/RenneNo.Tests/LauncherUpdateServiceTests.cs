@@ -12,6 +12,7 @@ namespace RenneNo.Tests;
 public class LauncherUpdateServiceTests
 {
     private readonly Fake<IApiClient> _api = Fake<IApiClient>.Create();
+    private readonly Fake<ISessionService> _session = Fake<ISessionService>.Create();
     private readonly List<Status> _statuses = new();
     private LauncherVersionInfo? _offered;
 
@@ -23,7 +24,7 @@ public class LauncherUpdateServiceTests
             Id = 77, BuildVersion = serverVersion, IsMandatory = true,
             BuildUrl = "http://127.0.0.1:5000/files/RenneNoSetup-2.exe?sig=x",
         });
-        var service = new LauncherUpdateService(_api.Object, Fake<ISessionService>.Create().Object,
+        var service = new LauncherUpdateService(_api.Object, _session.Object,
             Fake<IGameLauncherService>.Create().Object, Fake<ILauncherInstallService>.Create().Object);
         service.StatusChanged += (_, s) => _statuses.Add(s);
         service.UpdateAvailable += (_, info) => _offered = info;
@@ -63,8 +64,9 @@ public class LauncherUpdateServiceTests
     [InlineData("no metadata")]
     [InlineData("not a launcher")]
     [InlineData("call fails")]
-    public async Task MissingOrWrongMetadataEndsInError(string problem)
+    public async Task MissingOrWrongMetadataEndsInErrorAndPollingWaitsOutTheInterval(string problem)
     {
+        _session.On["get_" + nameof(ISessionService.IsAuthenticated)] = _ => true;
         var service = CreateService(GameEntityType.Content, "1.0.1+r.2");
         _api.On[nameof(IApiClient.GetLauncherMetadataAsync)] = problem switch
         {
@@ -76,8 +78,10 @@ public class LauncherUpdateServiceTests
         var thrown = await Record.ExceptionAsync(service.Initialize);
 
         Assert.Equal(Status.Error, _statuses.Last());
-        Assert.Equal(problem == "call fails", thrown is HttpRequestException);
+        Assert.Null(thrown);
         Assert.Null(_offered);
-        Assert.DoesNotContain(nameof(IApiClient.GetBuildByIdAsync), _api.Calls);
+        await Task.Delay(300);
+        service.Dispose();
+        Assert.Equal([nameof(IApiClient.GetLauncherMetadataAsync)], _api.Calls.ToArray());
     }
 }
