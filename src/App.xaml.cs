@@ -131,6 +131,12 @@ public partial class App : Application
             // createdNew is false when the name already exists, which is read as another instance
             // running.
             _appMutex = new Mutex(true, AppMutexName, out var createdNew);
+            if (!createdNew)
+            {
+                // Another instance owns it, so this handle is not kept.
+                _appMutex.Dispose();
+                _appMutex = null;
+            }
             return createdNew ? MutexCreationResult.Created : MutexCreationResult.AlreadyExistsExternal;
         }
         catch (Exception ex)

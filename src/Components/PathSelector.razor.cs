@@ -94,6 +94,7 @@ public class PathSelector : ComponentBase
         // Clearing first means an error from an earlier attempt disappears as soon as a new browse
         // starts.
         ErrorMessage = string.Empty;
+        var previousPath = Path;
         try
         {
             // The current path is handed to the picker as its starting folder, so an empty or
@@ -114,8 +115,11 @@ public class PathSelector : ComponentBase
                 throw new Exception("Folder selection failed.");
             }
         }
-        catch
+        catch (Exception ex)
         {
+            // A listener that failed has not taken the new path, so the old one is shown again.
+            Path = previousPath;
+            Services.PathHelper.Log($"[PathSelector] Folder change failed: {ex.Message}");
             ErrorMessage = "Failed to change the installation directory. Please try again.";
         }
     }

@@ -406,6 +406,12 @@ public partial class Game : ComponentBase, IDisposable
                 }
             }
 
+            foreach (var proc in processes)
+            {
+                if (proc != matchingProcess)
+                    proc.Dispose();
+            }
+
             if (matchingProcess != null)
             {
                 _isGameRunning = true;
@@ -416,9 +422,10 @@ public partial class Game : ComponentBase, IDisposable
                 {
                     try
                     {
-                        await _gameProcess.WaitForExitAsync();
+                        await matchingProcess.WaitForExitAsync();
                         await SafeInvokeAsync(() =>
                         {
+                            if (_gameProcess != matchingProcess) return;
                             _isGameRunning = false;
                             _gameProcess = null;
                             StateHasChanged();
@@ -429,6 +436,7 @@ public partial class Game : ComponentBase, IDisposable
                         Console.WriteLine($"[Game] Error monitoring game process: {ex.Message}");
                         await SafeInvokeAsync(() =>
                         {
+                            if (_gameProcess != matchingProcess) return;
                             _isGameRunning = false;
                             _gameProcess = null;
                             StateHasChanged();
@@ -700,24 +708,28 @@ public partial class Game : ComponentBase, IDisposable
             }
 
             // Monitor the process exit in the background
-            if (_gameProcess != null)
+            var gameProcess = _gameProcess;
+            if (gameProcess != null)
             {
                 _ = Task.Run(async () =>
                 {
                     try
                     {
-                        await _gameProcess.WaitForExitAsync();
-                        // The session is ended against whichever game is selected when the process
-                        // exits.
+                        await gameProcess.WaitForExitAsync();
+                        // The session is ended against the game that was launched, whichever game
+                        // is selected when the process exits.
                         await SafeInvokeAsync(async () =>
                         {
                             // End the play session through the stats service
-                            var cachedGame = _gameSelectionService.CurrentGame;
+                            var cachedGame = updatedGameData ?? gameData;
                             if (cachedGame != null)
                             {
                                 await _gameStatsService.EndPlaySessionAsync(cachedGame);
-                                _isGameRunning = false;
-                                _gameProcess = null;
+                                if (_gameProcess == gameProcess)
+                                {
+                                    _isGameRunning = false;
+                                    _gameProcess = null;
+                                }
                                 _gameLauncherService.StopGame();
 
                                 // Resume videos via JavaScript after game exits
@@ -739,8 +751,11 @@ public partial class Game : ComponentBase, IDisposable
                         PathHelper.Log($"[Game] Error monitoring game process: {ex.Message}");
                         await SafeInvokeAsync(async () =>
                         {
-                            _isGameRunning = false;
-                            _gameProcess = null;
+                            if (_gameProcess == gameProcess)
+                            {
+                                _isGameRunning = false;
+                                _gameProcess = null;
+                            }
 
                             // Resume videos on error too
                             try
@@ -1129,7 +1144,7 @@ public partial class Game : ComponentBase, IDisposable
         // "a/b.png" inside the generated-images directory.
         if (assetPathOrFileName.StartsWith("/generated-images/", StringComparison.OrdinalIgnoreCase))
         {
-            fileName = assetPathOrFileName.Replace("/generated-images/", "").TrimStart('/');
+            fileName = assetPathOrFileName.Replace("/generated-images/", "", StringComparison.OrdinalIgnoreCase).TrimStart('/');
         }
 
         return Path.Combine(GetLocalGeneratedMediaDirectory(), fileName);
@@ -1382,8 +1397,9 @@ public partial class Game : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Exceptions of these three types are dropped whether they come from the dispatch or from the
-    /// action itself; any other type reaches the caller. After disposal the action is not run at
+    /// Exceptions of these three types are not thrown on, whether they come from the dispatch or
+    /// from the action itself: ObjectDisposedException is dropped, the other two are logged; any
+    /// other type reaches the caller. After disposal the action is not run at
     /// all.
     /// </summary>
     private async Task SafeInvokeAsync(System.Action action)
@@ -1398,11 +1414,9 @@ public partial class Game : ComponentBase, IDisposable
         catch (ObjectDisposedException)
         {
         }
-        catch (NullReferenceException)
+        catch (Exception ex) when (ex is NullReferenceException or InvalidOperationException)
         {
-        }
-        catch (InvalidOperationException)
-        {
+            PathHelper.Log($"[Game] Error in a UI update: {ex.Message}");
         }
     }
 
@@ -1418,11 +1432,9 @@ public partial class Game : ComponentBase, IDisposable
         catch (ObjectDisposedException)
         {
         }
-        catch (NullReferenceException)
+        catch (Exception ex) when (ex is NullReferenceException or InvalidOperationException)
         {
-        }
-        catch (InvalidOperationException)
-        {
+            PathHelper.Log($"[Game] Error in a UI update: {ex.Message}");
         }
     }
 

@@ -30,6 +30,7 @@ public class GameSettings : ComponentBase, IDisposable
     private string _statusMessageType = string.Empty;
     private bool _isInstalled = false;
     private bool _isBusy = false;
+    private bool _isReinstalling = false;
     private GameData? _gameData;
     private string _toastMessage = string.Empty;
     private string _toastType = "info";
@@ -229,6 +230,7 @@ public class GameSettings : ComponentBase, IDisposable
         }
 
         _isBusy = true;
+        _isReinstalling = true;
         _statusMessage = "Requesting current build...";
         _statusMessageType = "info";
         StateHasChanged();
@@ -249,6 +251,9 @@ public class GameSettings : ComponentBase, IDisposable
                 await LoadGameInfo();
                 _statusMessage = "Reinstall complete.";
                 _statusMessageType = "success";
+                // Only a reinstall that succeeded leaves for "/game". Because replace is true,
+                // Back does not return here; a failure stays to be read and retried.
+                _navigationManager.NavigateTo("/game", false, true);
             }
             else
             {
@@ -265,12 +270,10 @@ public class GameSettings : ComponentBase, IDisposable
         finally
         {
             _isBusy = false;
+            _isReinstalling = false;
             _gameSelectionService.GameDataChanged -= OnGameDataChanged;
 
             StateHasChanged();
-            // Runs after success, failure or exception, so the page always leaves for "/game".
-            // Because replace is true, Back does not return here.
-            _navigationManager.NavigateTo("/game", false, true);
         }
     }
 
@@ -622,12 +625,12 @@ public class GameSettings : ComponentBase, IDisposable
             builder.AddMarkupContent(111, "<p class=\"form-hint\">Install the game from the main page to access these actions.</p>");
         }
 
-        // Shown whenever busy, with the live status message appended after the fixed label.
+        // Shown whenever busy, with the live status message appended after the reinstall's label.
         if (_isBusy)
         {
             builder.OpenElement(112, "div");
             builder.AddAttribute(113, "class", "status-message info");
-            builder.AddContent(114, "Reinstalling... ");
+            if (_isReinstalling) builder.AddContent(114, "Reinstalling... ");
             builder.AddContent(115, _statusMessage);
             builder.CloseElement();
         }

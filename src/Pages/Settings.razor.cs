@@ -410,16 +410,16 @@ namespace RenneNo.Pages
             builder.AddAttribute(45, "min", "0");
             builder.AddAttribute(46, "max", "100");
             builder.AddAttribute(47, "step", "1");
-            // The cast truncates, e.g. 0.375 → 37. The label below uses the same conversion, so
-            // the two always agree.
-            builder.AddAttribute(48, "value", (int)(_masterVolume * 100));
+            // Rounded to the nearest percent, e.g. 0.29 → 29. The label below uses the same
+            // conversion, so the two always agree.
+            builder.AddAttribute(48, "value", (int)Math.Round(_masterVolume * 100));
             builder.AddAttribute(49, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnVolumeChanged));
             builder.AddAttribute(50, "style", "flex: 1;");
             builder.CloseElement();
             builder.AddMarkupContent(51, "\r\n                        ");
             builder.OpenElement(52, "span");
             builder.AddAttribute(53, "style", "min-width: 45px; text-align: right;");
-            builder.AddContent(54, (int)(_masterVolume * 100));
+            builder.AddContent(54, (int)Math.Round(_masterVolume * 100));
             builder.AddContent(55, "%");
             builder.CloseElement();
             builder.CloseElement();
@@ -562,6 +562,14 @@ namespace RenneNo.Pages
                     builder.AddContent(139, _statusMessage);
                     builder.CloseElement();
                 }
+                builder.CloseElement();
+            }
+            // Without the Dev section, a failed save still shows its message.
+            else if (!string.IsNullOrEmpty(_statusMessage))
+            {
+                builder.OpenElement(140, "div");
+                builder.AddAttribute(141, "class", "status-message " + _statusMessageType);
+                builder.AddContent(142, _statusMessage);
                 builder.CloseElement();
             }
 

@@ -58,9 +58,17 @@ public class GameJobTests(GatewayFixture gateway) : LauncherTest(gateway)
         Get<IGameLauncherService>().GameStateChanged += (_, state) => states.Enqueue(state);
         var page = Render<GamePage>();
 
-        await page.InvokeAsync(() => page.Find(".btn-game-action").Click());
-        await Accept(page, "Accept Terms");
-        await Accept(page, "Accept Privacy Policy");
+        // The game stays long enough for the player to look at another game while it runs.
+        Environment.SetEnvironmentVariable("GAME_SECONDS", "3");
+        try
+        {
+            await page.InvokeAsync(() => page.Find(".btn-game-action").Click());
+            await Accept(page, "Accept Terms");
+            await Accept(page, "Accept Privacy Policy");
+            await Eventually(() => Assert.Equal([GameState.Running], states));
+        }
+        finally { Environment.SetEnvironmentVariable("GAME_SECONDS", "1"); }
+        await page.InvokeAsync(() => Get<IGameSelectionService>().SelectNextGame());
 
         var log = Path.Combine(Path.GetDirectoryName(game.Installation.Path)!, "game.log");
         var playerId = Get<ISessionService>().PlayerId;
