@@ -717,33 +717,31 @@ public partial class Game : ComponentBase, IDisposable
                     {
                         await gameProcess.WaitForExitAsync();
                         // The session is ended against the game that was launched, whichever game
-                        // is selected when the process exits.
+                        // is selected when the process exits, and also when this page has closed
+                        // meanwhile (SafeInvokeAsync then runs nothing).
+                        var cachedGame = updatedGameData ?? gameData;
+                        // End the play session through the stats service
+                        await _gameStatsService.EndPlaySessionAsync(cachedGame);
+                        _gameLauncherService.StopGame();
                         await SafeInvokeAsync(async () =>
                         {
-                            // End the play session through the stats service
-                            var cachedGame = updatedGameData ?? gameData;
-                            if (cachedGame != null)
+                            if (_gameProcess == gameProcess)
                             {
-                                await _gameStatsService.EndPlaySessionAsync(cachedGame);
-                                if (_gameProcess == gameProcess)
-                                {
-                                    _isGameRunning = false;
-                                    _gameProcess = null;
-                                }
-                                _gameLauncherService.StopGame();
-
-                                // Resume videos via JavaScript after game exits
-                                try
-                                {
-                                    await _jsRuntime.InvokeVoidAsync("backgroundMedia.resumeAll");
-                                }
-                                catch (Exception ex)
-                                {
-                                    PathHelper.Log($"[Game] Error resuming videos: {ex.Message}");
-                                }
-
-                                StateHasChanged();
+                                _isGameRunning = false;
+                                _gameProcess = null;
                             }
+
+                            // Resume videos via JavaScript after game exits
+                            try
+                            {
+                                await _jsRuntime.InvokeVoidAsync("backgroundMedia.resumeAll");
+                            }
+                            catch (Exception ex)
+                            {
+                                PathHelper.Log($"[Game] Error resuming videos: {ex.Message}");
+                            }
+
+                            StateHasChanged();
                         });
                     }
                     catch (Exception ex)

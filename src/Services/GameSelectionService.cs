@@ -86,9 +86,9 @@ namespace RenneNo.Services
                     return;
 
                 bool success = false;
-                // Initialization retries until one refresh reports success. Cancellation is the
-                // only other way out. A failed fetch returns false, and any other exception is
-                // logged and retried.
+                // Initialization retries, a second apart, until one refresh reports success.
+                // Cancellation is the only other way out. A failed fetch returns false, and any
+                // other exception is logged and retried.
                 while (!success)
                 {
                     try
@@ -103,6 +103,11 @@ namespace RenneNo.Services
                     {
                         PathHelper.Log($"[GameSelection] Error initializing game data: {ex.Message}");
                     }
+
+                    // A failed load waits a second, as the polling loop's first back-off does, so
+                    // the gateway is not called again at once.
+                    if (!success)
+                        await Task.Delay(1000, cancellationToken);
                 }
 
                 // The polling decision is made only after the first successful load, so the loop

@@ -354,9 +354,13 @@ public class LauncherUpdateService : ILauncherUpdateService
                 var dotIndex = buildIdStr.IndexOf('.');
                 var actualBuildIdStr = dotIndex > 0 ? buildIdStr.Substring(0, dotIndex) : buildIdStr;
                 
-                // A four-part base already has a revision, and keeps it.
-                if (int.TryParse(actualBuildIdStr, out var buildId) && baseVersion.Count(c => c == '.') < 3)
+                if (int.TryParse(actualBuildIdStr, out var buildId))
                 {
+                    // A four-part base has its revision replaced by the BuildID, so the result
+                    // still parses as a Version.
+                    var baseParts = baseVersion.Split('.');
+                    if (baseParts.Length == 4)
+                        return $"{string.Join('.', baseParts[..3])}.{actualBuildIdStr}";
                     return $"{baseVersion}.{actualBuildIdStr}";
                 }
             }

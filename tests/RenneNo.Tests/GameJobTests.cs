@@ -68,7 +68,9 @@ public class GameJobTests(GatewayFixture gateway) : LauncherTest(gateway)
             await Eventually(() => Assert.Equal([GameState.Running], states));
         }
         finally { Environment.SetEnvironmentVariable("GAME_SECONDS", "1"); }
+        // The player looks at another game, then leaves the page, while the game runs.
         await page.InvokeAsync(() => Get<IGameSelectionService>().SelectNextGame());
+        await DisposeComponentsAsync();
 
         var log = Path.Combine(Path.GetDirectoryName(game.Installation.Path)!, "game.log");
         var playerId = Get<ISessionService>().PlayerId;

@@ -27,10 +27,9 @@ public class ConfirmationModal : ComponentBase
         // Options is a struct, so the modal holds its own copy, and later changes by the caller do
         // not reach an open modal.
         _options = options;
-        // Each call replaces the pending source, whose caller is answered false. With
-        // asynchronous continuations, the caller's code after await does not run inline inside
-        // SetResult during the click handler, before Hide.
-        _tcs?.TrySetResult(false);
+        // Each call replaces the pending source. With asynchronous continuations, the caller's
+        // code after await does not run inline inside SetResult during the click handler, before
+        // Hide.
         _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         Show();
         return _tcs.Task;
