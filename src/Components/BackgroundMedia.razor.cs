@@ -14,13 +14,13 @@ namespace RenneNo.Components
 {
     public class BackgroundMedia : ComponentBase, IAsyncDisposable
     {
-        private IJSRuntime bds;
+        private IJSRuntime _jsRuntime;
         private readonly string _videoId;
         private ElementReference _videoElement;
 
-        public BackgroundMedia(IJSRuntime JSRuntime)
+        public BackgroundMedia(IJSRuntime jsRuntime)
         {
-            bds = JSRuntime;
+            _jsRuntime = jsRuntime;
             // The "N" format gives 32 hex digits without hyphens; this id ties the elements and
             // script state to this instance.
             _videoId = Guid.NewGuid().ToString("N");
@@ -103,7 +103,7 @@ namespace RenneNo.Components
             {
                 try
                 {
-                    await bds.InvokeVoidAsync("backgroundMedia.hideAll", _videoId);
+                    await _jsRuntime.InvokeVoidAsync("backgroundMedia.hideAll", _videoId);
                 }
                 catch
                 {
@@ -115,7 +115,7 @@ namespace RenneNo.Components
 
             try
             {
-                await bds.InvokeVoidAsync("backgroundMedia.applyState",
+                await _jsRuntime.InvokeVoidAsync("backgroundMedia.applyState",
                     _videoElement,
                     _videoId,
                     VideoPath,
@@ -132,7 +132,7 @@ namespace RenneNo.Components
         {
             try
             {
-                await bds.InvokeVoidAsync("backgroundMedia.dispose", _videoId);
+                await _jsRuntime.InvokeVoidAsync("backgroundMedia.dispose", _videoId);
             }
             catch (Exception ex)
             {

@@ -8,9 +8,9 @@ namespace RenneNo.Components.Modals;
 
 public partial class PolicyAcceptanceModal : ComponentBase
 {
-    public PolicyAcceptanceModal(IJSRuntime JsRuntime)
+    public PolicyAcceptanceModal(IJSRuntime jsRuntime)
     {
-        _js = JsRuntime;
+        _js = jsRuntime;
         Title = string.Empty;
         Content = string.Empty;
         AcceptButtonText = string.Empty;
