@@ -1128,8 +1128,8 @@ public partial class Game : ComponentBase, IDisposable
 
     private static string GetLocalGeneratedMediaDirectory()
     {
-        var gamePath = AppDomain.CurrentDomain.BaseDirectory;
-        var generatedImagesDir = Path.Combine(gamePath, "wwwroot", "generated-images");
+        var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+        var generatedImagesDir = Path.Combine(baseDirectory, "wwwroot", "generated-images");
         // Creates the folder on each call; CreateDirectory does nothing when it already exists.
         Directory.CreateDirectory(generatedImagesDir);
         return generatedImagesDir;
@@ -1199,8 +1199,8 @@ public partial class Game : ComponentBase, IDisposable
         if (assetPath.StartsWith("/", StringComparison.OrdinalIgnoreCase))
         {
             // Check if it exists in local wwwroot
-            var gamePath = AppDomain.CurrentDomain.BaseDirectory;
-            var wwwrootPath = Path.Combine(gamePath, "wwwroot", assetPath.TrimStart('/'));
+            var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            var wwwrootPath = Path.Combine(baseDirectory, "wwwroot", assetPath.TrimStart('/'));
             if (File.Exists(wwwrootPath))
             {
                 Console.WriteLine($"[GetAssetPath] Found web path: {assetPath}");
@@ -1346,8 +1346,8 @@ public partial class Game : ComponentBase, IDisposable
             else if (!assetPath.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
             {
                 // Assume it's in Assets folder
-                var gamePath = AppDomain.CurrentDomain.BaseDirectory;
-                filePath = Path.Combine(gamePath, "wwwroot", "Assets", assetPath);
+                var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                filePath = Path.Combine(baseDirectory, "wwwroot", "Assets", assetPath);
             }
 
             // Open the file with the default image viewer
@@ -1441,11 +1441,11 @@ public partial class Game : ComponentBase, IDisposable
     /// message visible before the finally block clears it. Temp folders are cleaned only when the
     /// install did not succeed, including on exceptions.
     /// </summary>
-    private async Task InstallBuild(GameMetadata gameData)
+    private async Task InstallBuild(GameMetadata metadata)
     {
 
-        ArgumentNullException.ThrowIfNull(gameData, nameof(gameData));
-        var buildId = gameData.BuildId;
+        ArgumentNullException.ThrowIfNull(metadata, nameof(metadata));
+        var buildId = metadata.BuildId;
 
         PathHelper.Log($"[Game] Starting InstallBuild for BuildId: {buildId}");
         _downloadProgressText = "Starting download...";
@@ -1456,14 +1456,14 @@ public partial class Game : ComponentBase, IDisposable
         try
         {
 
-            var zipPath = await _gameInstallService.DownloadBuildAsync(gameData.GameId, buildId);
+            var zipPath = await _gameInstallService.DownloadBuildAsync(metadata.GameId, buildId);
 
             PathHelper.Log($"[Game] Downloaded zip to: {zipPath}");
 
             _downloadProgressText = "Preparing installation...";
             await SafeInvokeAsync(StateHasChanged);
 
-            installSucceeded = await _gameInstallService.InstallBuildAsync(gameData.GameId, buildId, zipPath);
+            installSucceeded = await _gameInstallService.InstallBuildAsync(metadata.GameId, buildId, zipPath);
 
             if (installSucceeded)
             {
