@@ -100,13 +100,13 @@ public partial class Game : ComponentBase, IDisposable
     private bool IsDownloading => GameData?.RuntimeInstallationData.InstallationState == GameInstallationState.Downloading;
     private bool IsDownloaded => GameData?.RuntimeInstallationData.InstallationState == GameInstallationState.Downloaded;
     /// <summary>
-    /// Installing is decided by the enum's integer value, 3 through 6 inclusive, not by named
-    /// members. Adding or reordering members of GameInstallationState changes which states count
-    /// here.
+    /// Installing is decided by the order of GameInstallationState: from Installing up to, not
+    /// including, Installed. Adding or reordering members of GameInstallationState changes which
+    /// states count here.
     /// </summary>
     private bool IsInstalling => GameData != null &&
-        (int)GameData.RuntimeInstallationData.InstallationState >= 3 &&
-        (int)GameData.RuntimeInstallationData.InstallationState < 7;
+        GameData.RuntimeInstallationData.InstallationState >= GameInstallationState.Installing &&
+        GameData.RuntimeInstallationData.InstallationState < GameInstallationState.Installed;
     private bool IsExeInstalled => GameData?.RuntimeInstallationData.InstallationState == GameInstallationState.Installed;
     private bool IsUpToDate
     {
