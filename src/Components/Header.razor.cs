@@ -785,7 +785,7 @@ public class Header : ComponentBase, IDisposable
                 builder.AddMarkupContent(106, "<div class=\"menu-divider\"></div>");
                 builder.OpenElement(107, "button");
                 builder.AddAttribute(108, "class", "menu-item");
-                builder.AddAttribute(109, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)OnOpenAppConfigClick));
+                builder.AddAttribute(109, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnOpenAppConfigClick));
                 builder.AddMarkupContent(110, "<span class=\"menu-icon\">⚙\uFE0F</span> Open app_config.json\r\n                    ");
                 builder.CloseElement();
             }
