@@ -452,9 +452,9 @@ public class Header : ComponentBase, IDisposable
     private void ShowUpdateBanner(string componentId)
     {
         // Tags the request with where it came from, for example "logo" becomes "header_logo".
-        var result = $"header_{componentId}";
+        var sourceId = $"header_{componentId}";
         _showAccountMenu = false;
-        UpdateService.RequestShowUpdateUI(result);
+        UpdateService.RequestShowUpdateUI(sourceId);
         InvokeAsync(StateHasChanged);
     }
 
