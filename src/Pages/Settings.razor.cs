@@ -203,7 +203,7 @@ namespace RenneNo.Pages
         }
 
         /// <summary>
-        /// Any move to Anonymous returns to login. Other states are ignored.
+        /// Any move to Unauthenticated returns to login. Other states are ignored.
         /// </summary>
         private void OnSessionStateChanged(SessionState newState)
         {
