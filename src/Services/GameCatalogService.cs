@@ -157,31 +157,31 @@ public class GameCatalogService : IGameCatalogService
             // Reply shapes are tried in a fixed order: named wrapper, ApiResponse holding a list,
             // ApiResponse holding the named wrapper, then a bare list. A shape whose collection
             // property is missing gives null and falls through to the next attempt.
-            if (TryDeserialize<NotificationsResponse>(responseContent, out var response1) && response1?.Notifications != null)
+            if (TryDeserialize<NotificationsResponse>(responseContent, out var notificationsResponse) && notificationsResponse?.Notifications != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response1.Notifications.Count} notifications for game {gameId}");
-                return response1.Notifications;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {notificationsResponse.Notifications.Count} notifications for game {gameId}");
+                return notificationsResponse.Notifications;
             }
 
-            if (TryDeserialize<ApiResponse<List<Notification>>>(responseContent, out var response2) && response2?.Data != null)
+            if (TryDeserialize<ApiResponse<List<Notification>>>(responseContent, out var apiNotificationList) && apiNotificationList?.Data != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response2.Data.Count} notifications for game {gameId} (api response)");
-                return response2.Data;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {apiNotificationList.Data.Count} notifications for game {gameId} (api response)");
+                return apiNotificationList.Data;
             }
 
-            if (TryDeserialize<ApiResponse<NotificationsResponse>>(responseContent, out var response3) && response3?.Data?.Notifications != null)
+            if (TryDeserialize<ApiResponse<NotificationsResponse>>(responseContent, out var apiNotifications) && apiNotifications?.Data?.Notifications != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response3.Data.Notifications.Count} notifications for game {gameId} (api response wrapper)");
-                return response3.Data.Notifications;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {apiNotifications.Data.Notifications.Count} notifications for game {gameId} (api response wrapper)");
+                return apiNotifications.Data.Notifications;
             }
 
             // A bare JSON array cannot bind to the object shapes above; those attempts throw, log
             // a preview and return false, so an array reply only succeeds here after several
             // logged failures.
-            if (TryDeserialize<List<Notification>>(responseContent, out var response4) && response4 != null)
+            if (TryDeserialize<List<Notification>>(responseContent, out var notificationList) && notificationList != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response4.Count} notifications for game {gameId} (direct list)");
-                return response4;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {notificationList.Count} notifications for game {gameId} (direct list)");
+                return notificationList;
             }
 
             // Reached when every shape either failed to parse or left its list null; an empty
@@ -219,28 +219,28 @@ public class GameCatalogService : IGameCatalogService
             var responseContent = await response.Content.ReadAsStringAsync();
             // Same four-shape fallback as notifications, without a body preview, so a failed parse
             // is visible only through TryDeserialize's own logging.
-            if (TryDeserialize<ReviewsResponse>(responseContent, out var response1) && response1?.Reviews != null)
+            if (TryDeserialize<ReviewsResponse>(responseContent, out var reviewsResponse) && reviewsResponse?.Reviews != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response1.Reviews.Count} reviews for game {gameId}");
-                return response1.Reviews;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {reviewsResponse.Reviews.Count} reviews for game {gameId}");
+                return reviewsResponse.Reviews;
             }
 
-            if (TryDeserialize<ApiResponse<List<Review>>>(responseContent, out var response2) && response2?.Data != null)
+            if (TryDeserialize<ApiResponse<List<Review>>>(responseContent, out var apiReviewList) && apiReviewList?.Data != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response2.Data.Count} reviews for game {gameId} (api response)");
-                return response2.Data;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {apiReviewList.Data.Count} reviews for game {gameId} (api response)");
+                return apiReviewList.Data;
             }
 
-            if (TryDeserialize<ApiResponse<ReviewsResponse>>(responseContent, out var response3) && response3?.Data?.Reviews != null)
+            if (TryDeserialize<ApiResponse<ReviewsResponse>>(responseContent, out var apiReviews) && apiReviews?.Data?.Reviews != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response3.Data.Reviews.Count} reviews for game {gameId} (api response wrapper)");
-                return response3.Data.Reviews;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {apiReviews.Data.Reviews.Count} reviews for game {gameId} (api response wrapper)");
+                return apiReviews.Data.Reviews;
             }
 
-            if (TryDeserialize<List<Review>>(responseContent, out var response4) && response4 != null)
+            if (TryDeserialize<List<Review>>(responseContent, out var reviewList) && reviewList != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response4.Count} reviews for game {gameId} (direct list)");
-                return response4;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {reviewList.Count} reviews for game {gameId} (direct list)");
+                return reviewList;
             }
 
             PathHelper.Log($"[GameCatalog] ❌ Received null or invalid reviews response");
@@ -275,28 +275,28 @@ public class GameCatalogService : IGameCatalogService
 
             var responseContent = await response.Content.ReadAsStringAsync();
             // Same four-shape fallback as notifications and reviews.
-            if (TryDeserialize<MediaResponse>(responseContent, out var response1) && response1?.Media != null)
+            if (TryDeserialize<MediaResponse>(responseContent, out var mediaResponse) && mediaResponse?.Media != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response1.Media.Count} media items for game {gameId}");
-                return response1.Media;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {mediaResponse.Media.Count} media items for game {gameId}");
+                return mediaResponse.Media;
             }
 
-            if (TryDeserialize<ApiResponse<List<Media>>>(responseContent, out var response2) && response2?.Data != null)
+            if (TryDeserialize<ApiResponse<List<Media>>>(responseContent, out var apiMediaList) && apiMediaList?.Data != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response2.Data.Count} media items for game {gameId} (api response)");
-                return response2.Data;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {apiMediaList.Data.Count} media items for game {gameId} (api response)");
+                return apiMediaList.Data;
             }
 
-            if (TryDeserialize<ApiResponse<MediaResponse>>(responseContent, out var response3) && response3?.Data?.Media != null)
+            if (TryDeserialize<ApiResponse<MediaResponse>>(responseContent, out var apiMedia) && apiMedia?.Data?.Media != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response3.Data.Media.Count} media items for game {gameId} (api response wrapper)");
-                return response3.Data.Media;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {apiMedia.Data.Media.Count} media items for game {gameId} (api response wrapper)");
+                return apiMedia.Data.Media;
             }
 
-            if (TryDeserialize<List<Media>>(responseContent, out var response4) && response4 != null)
+            if (TryDeserialize<List<Media>>(responseContent, out var mediaList) && mediaList != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {response4.Count} media items for game {gameId} (direct list)");
-                return response4;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched {mediaList.Count} media items for game {gameId} (direct list)");
+                return mediaList;
             }
 
             PathHelper.Log($"[GameCatalog] ❌ Received null or invalid media response");
@@ -335,25 +335,25 @@ public class GameCatalogService : IGameCatalogService
             
             // The GameId > 0 check is what stops a wrapped reply from being accepted here, since
             // an object with no top-level id binds with GameId 0.
-            if (TryDeserialize<GameMetadata>(responseContent, out var response1) &&
-                response1 != null &&
-                response1.GameId > 0)
+            if (TryDeserialize<GameMetadata>(responseContent, out var directSystemMetadata) &&
+                directSystemMetadata != null &&
+                directSystemMetadata.GameId > 0)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched System entity: {response1.Name} (ID: {response1.GameId})");
-                return response1;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched System entity: {directSystemMetadata.Name} (ID: {directSystemMetadata.GameId})");
+                return directSystemMetadata;
             }
 
-            if (TryDeserialize<ApiResponse<GameMetadata>>(responseContent, out var response2) && response2?.Data != null)
+            if (TryDeserialize<ApiResponse<GameMetadata>>(responseContent, out var apiSystemMetadata) && apiSystemMetadata?.Data != null)
             {
-                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched System entity: {response2.Data.Name} (ID: {response2.Data.GameId}) (api response)");
-                return response2.Data;
+                Console.WriteLine($"[GameCatalog] ✅ Successfully fetched System entity: {apiSystemMetadata.Data.Name} (ID: {apiSystemMetadata.Data.GameId}) (api response)");
+                return apiSystemMetadata.Data;
             }
 
             // When the gateway returns a list, the first entry is taken as the system entity
             // without checking its id or type.
-            if (TryDeserialize<ApiResponse<List<GameMetadata>>>(responseContent, out var response3) && response3?.Data != null)
+            if (TryDeserialize<ApiResponse<List<GameMetadata>>>(responseContent, out var systemMetadataList) && systemMetadataList?.Data != null)
             {
-                var system = response3.Data.FirstOrDefault();
+                var system = systemMetadataList.Data.FirstOrDefault();
                 if (system != null)
                 {
                     Console.WriteLine($"[GameCatalog] ✅ Successfully fetched System entity: {system.Name} (ID: {system.GameId}) (api list response)");
@@ -398,16 +398,16 @@ public class GameCatalogService : IGameCatalogService
 
             var responseContent = await response.Content.ReadAsStringAsync();
 
-            if (TryDeserialize<AchievementsResponse>(responseContent, out var response1) && response1?.Achievements != null)
+            if (TryDeserialize<AchievementsResponse>(responseContent, out var achievementsResponse) && achievementsResponse?.Achievements != null)
             {
-                return response1.Achievements;
+                return achievementsResponse.Achievements;
             }
 
             // Only two shapes are accepted here; an ApiResponse wrapper is not tried and ends in
             // an empty list.
-            if (TryDeserialize<List<Achievement>>(responseContent, out var response2) && response2 != null)
+            if (TryDeserialize<List<Achievement>>(responseContent, out var achievements) && achievements != null)
             {
-                return response2;
+                return achievements;
             }
 
             return new List<Achievement>();
