@@ -522,7 +522,7 @@ namespace RenneNo.Services
         {
             // Create a lazy wrapper around the user’s factory
             var lazyTask = new Lazy<Task<object?>>(
-                async () => (object?)await factory().ConfigureAwait(false),
+                async () => await factory().ConfigureAwait(false),
                 LazyThreadSafetyMode.ExecutionAndPublication);
 
             // Get or add our Lazy<Task<object?>> to the map
@@ -550,7 +550,7 @@ namespace RenneNo.Services
         {
             // Create a lazy wrapper around the user’s factory
             var lazyTask = new Lazy<Task<object?>>(
-                async () => (object?) await factory().ConfigureAwait(false),
+                async () => await factory().ConfigureAwait(false),
                 LazyThreadSafetyMode.ExecutionAndPublication);
 
             // Get or add our Lazy<Task<object?>> to the map
