@@ -629,15 +629,15 @@ namespace RenneNo.Services
                     ? new APIResponse(APIResponseResult.Error, responseCode, errorData)
                     : throw new Exception("Deserialized error data is null.");
             }
-            catch (Exception jecx)
+            catch (Exception ex)
             {
-                var errorMessage = $"[ApiClient] Error deserialization failed: {jecx}";
+                var errorMessage = $"[ApiClient] Error deserialization failed: {ex}";
                 PathHelper.Log(errorMessage);
 
                 // HttpStatusCode is cast straight to ResponseCode. This relies on the two enums
                 // sharing numeric values, so for example ResponseCode.Unauthorized must equal 401
                 // for the retry check to work.
-                return CreateExceptionResponse(jecx, responseCode, new DetailedMessage
+                return CreateExceptionResponse(ex, responseCode, new DetailedMessage
                 {
                     ErrorMessage = "The call failed and the error data could not be read."
                 });
@@ -668,12 +668,12 @@ namespace RenneNo.Services
                         ? new APIResponse<T>(APIResponseResult.Success, responseCode, data)
                         : throw new Exception("Deserialized data is null.");
                 }
-                catch (Exception jecx)
+                catch (Exception ex)
                 {
-                    var errorMessage = $"[ApiClient] Data deserialization failed: {jecx}";
+                    var errorMessage = $"[ApiClient] Data deserialization failed: {ex}";
                     PathHelper.Log(errorMessage);
 
-                    return CreateExceptionResponse<T>(jecx, responseCode, new DetailedMessage
+                    return CreateExceptionResponse<T>(ex, responseCode, new DetailedMessage
                     {
                         ErrorMessage = "The call succeeded but the response data could not be read."
                     });
@@ -689,12 +689,12 @@ namespace RenneNo.Services
                         ? new APIResponse<T>(APIResponseResult.Error, responseCode, errorData)
                         : throw new Exception("Deserialized error data is null.");
                 }
-                catch (Exception jecx)
+                catch (Exception ex)
                 {
-                    var errorMessage = $"[ApiClient] Error deserialization failed: {jecx}";
+                    var errorMessage = $"[ApiClient] Error deserialization failed: {ex}";
                     PathHelper.Log(errorMessage);
 
-                    return CreateExceptionResponse<T>(jecx, responseCode, new DetailedMessage
+                    return CreateExceptionResponse<T>(ex, responseCode, new DetailedMessage
                     {
                         ErrorMessage = "The call failed and the error data could not be read."
                     });
@@ -1629,10 +1629,10 @@ namespace RenneNo.Services
 
                     // Every pair is appended to the URL as a query parameter. This call uses no
                     // session token, and the default API deadline.
-                    var queryParams = QueryHelpers.AddQueryString(_preAuthTelemetryUrl, telemetryData);
+                    var telemetryUrl = QueryHelpers.AddQueryString(_preAuthTelemetryUrl, telemetryData);
                     
                     using var timeoutCts = new CancellationTokenSource(DefaultApiTimeout);
-                    using var request = new HttpRequestMessage(HttpMethod.Get, queryParams);
+                    using var request = new HttpRequestMessage(HttpMethod.Get, telemetryUrl);
                     using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
                     
                     return response?.IsSuccessStatusCode == true;
