@@ -631,8 +631,7 @@ namespace RenneNo.Services
             }
             catch (Exception ex)
             {
-                var errorMessage = $"[ApiClient] Error deserialization failed: {ex}";
-                PathHelper.Log(errorMessage);
+                PathHelper.Log($"[ApiClient] Error deserialization failed: {ex}");
 
                 // HttpStatusCode is cast straight to ResponseCode. This relies on the two enums
                 // sharing numeric values, so for example ResponseCode.Unauthorized must equal 401
@@ -670,8 +669,7 @@ namespace RenneNo.Services
                 }
                 catch (Exception ex)
                 {
-                    var errorMessage = $"[ApiClient] Data deserialization failed: {ex}";
-                    PathHelper.Log(errorMessage);
+                    PathHelper.Log($"[ApiClient] Data deserialization failed: {ex}");
 
                     return CreateExceptionResponse<T>(ex, responseCode, new DetailedMessage
                     {
@@ -691,8 +689,7 @@ namespace RenneNo.Services
                 }
                 catch (Exception ex)
                 {
-                    var errorMessage = $"[ApiClient] Error deserialization failed: {ex}";
-                    PathHelper.Log(errorMessage);
+                    PathHelper.Log($"[ApiClient] Error deserialization failed: {ex}");
 
                     return CreateExceptionResponse<T>(ex, responseCode, new DetailedMessage
                     {
