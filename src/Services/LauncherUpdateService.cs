@@ -97,7 +97,7 @@ public class LauncherUpdateService : ILauncherUpdateService
         await CheckForUpdateAsync(cts.Token);
         Console.WriteLine($"[{nameof(LauncherUpdateService)}] Initialized - Version: {CurrentVersion}, VersionString: {CurrentVersionString}, BuildType: {_buildType}");
         // Start polling and subscribe to launcher state
-        _launcherService.GameStateChanged += GameStateChanged;
+        _launcherService.GameStateChanged += OnGameStateChanged;
         _sessionService.StateChanged += OnSessionServiceStateChanged;
         EvaluateUpdateConditions();
 
@@ -127,11 +127,11 @@ public class LauncherUpdateService : ILauncherUpdateService
                     if (_lastCheckTime.HasValue)
                     {
                         TimeSpan interval = TimeSpan.FromMinutes(UpdateCheckIntervalMinutes);
-                        TimeSpan lastCheck = DateTime.UtcNow - _lastCheckTime.Value;
+                        TimeSpan sinceLastCheck = DateTime.UtcNow - _lastCheckTime.Value;
                         
-                        if(lastCheck < interval)
+                        if(sinceLastCheck < interval)
                         {
-                            await Task.Delay(interval - lastCheck, token);
+                            await Task.Delay(interval - sinceLastCheck, token);
                         }
                     }
                     
@@ -162,7 +162,7 @@ public class LauncherUpdateService : ILauncherUpdateService
     }
     
     private void OnSessionServiceStateChanged(SessionState state) => EvaluateUpdateConditions();
-    private void GameStateChanged(object? sender, GameState state) => EvaluateUpdateConditions();
+    private void OnGameStateChanged(object? sender, GameState state) => EvaluateUpdateConditions();
 
     private void EvaluateUpdateConditions()
     {
@@ -480,13 +480,13 @@ public class LauncherUpdateService : ILauncherUpdateService
         try
         {
             // Try to get build type from assembly metadata
-            var versionInfo = Assembly.GetExecutingAssembly()
+            var informationalVersion = Assembly.GetExecutingAssembly()
                 .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
                 
-            if (!string.IsNullOrWhiteSpace(versionInfo))
+            if (!string.IsNullOrWhiteSpace(informationalVersion))
             {
-                if (versionInfo.Contains('+') && 
-                    versionInfo.Split('+')[1].StartsWith("d", StringComparison.OrdinalIgnoreCase))
+                if (informationalVersion.Contains('+') && 
+                    informationalVersion.Split('+')[1].StartsWith("d", StringComparison.OrdinalIgnoreCase))
                 {
                     return "development";
                 }
@@ -507,7 +507,7 @@ public class LauncherUpdateService : ILauncherUpdateService
     public void Dispose()
     {
         _sessionService.StateChanged -= OnSessionServiceStateChanged;
-        _launcherService.GameStateChanged -= GameStateChanged;
+        _launcherService.GameStateChanged -= OnGameStateChanged;
         
         if (_updateCts != null)
         {
