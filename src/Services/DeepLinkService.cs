@@ -133,9 +133,7 @@ internal class DeepLinkService
         {
             UriComponents componentsToDefine = UriComponents.UserInfo | UriComponents.Host | UriComponents.Port | UriComponents.Path | UriComponents.Query | UriComponents.Fragment;
 
-            string result = uri.GetComponents(componentsToDefine, UriFormat.SafeUnescaped);
-
-            deepLinkUrl = result;
+            deepLinkUrl = uri.GetComponents(componentsToDefine, UriFormat.SafeUnescaped);
             return true;
         }
 

@@ -459,7 +459,7 @@ public class LauncherUpdateService : ILauncherUpdateService
             installerFileName = Path.GetFileName(uri.LocalPath);
         }
 
-        var versionInfo = new LauncherVersionInfo(build.BuildVersion)
+        return new LauncherVersionInfo(build.BuildVersion)
         {
             InstallerFileName = installerFileName,
             DownloadUrl = build.BuildUrl,
@@ -468,7 +468,6 @@ public class LauncherUpdateService : ILauncherUpdateService
             ReleaseNotes = build.PatchNotes,
             IsMandatory = build.IsMandatory
         };
-        return versionInfo;
     }
 
     /// <summary>

@@ -107,8 +107,7 @@ internal class ProtectedDataService : ISecureDataService
         try
         {
             byte[] encryptedData = File.ReadAllBytes(path);
-            byte[] data = ProtectedData.Unprotect(encryptedData, entropy, scope);
-            return data;
+            return ProtectedData.Unprotect(encryptedData, entropy, scope);
         }
         catch (Exception ex)
         {
