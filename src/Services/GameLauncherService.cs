@@ -48,7 +48,7 @@ public class GameLauncherService : IGameLauncherService
     /// touched.
     /// </summary>
     private IApiClient ApiClient => _apiClient ??= _serviceProvider.GetRequiredService<IApiClient>();
-    private AppConfig appConfig => _appConfig ??= _serviceProvider.GetRequiredService<AppConfig>();
+    private AppConfig AppConfig => _appConfig ??= _serviceProvider.GetRequiredService<AppConfig>();
 
     private IGameInstallService GameInstallService => _gameInstallService ??= _serviceProvider.GetRequiredService<IGameInstallService>();
     private IGameSelectionService GameSelectionService => _gameSelectionService ??= _serviceProvider.GetRequiredService<IGameSelectionService>();
@@ -230,14 +230,14 @@ public class GameLauncherService : IGameLauncherService
             }
 
             // Gateway URL: single source
-            var gatewayUrl = appConfig.GetGatewayUrl().TrimEnd('/');
+            var gatewayUrl = AppConfig.GetGatewayUrl().TrimEnd('/');
 
             var launchToken = new GameLaunchToken
             {
                 AccessToken = SessionService.AccessToken,
                 RefreshToken = SessionService.RefreshToken,
                 PlayerId = SessionService.PlayerId,
-                HostKey = appConfig.ServerKey,
+                HostKey = AppConfig.ServerKey,
                 GatewayUrl = gatewayUrl,
                 Timestamp = DateTime.UtcNow.ToString("O")
             };
