@@ -40,8 +40,8 @@ namespace RenneNo.Services
             {
                 TelemetryType = TelemetryType.Login,
                 SourceType = TelemetrySourceType.NotTrusted,
-                MetaClass = 100,
-                MetaSubClass = 3,
+                MetaClass = TelemetryMetaClass.Account,
+                MetaSubClass = TelemetryMetaSubClass.AutoLogin,
                 MetaValue = "Auto-login"
             };
 
@@ -54,8 +54,8 @@ namespace RenneNo.Services
             {
                 TelemetryType = TelemetryType.Login,
                 SourceType = TelemetrySourceType.NotTrusted,
-                MetaClass = 100,
-                MetaSubClass = 1,
+                MetaClass = TelemetryMetaClass.Account,
+                MetaSubClass = TelemetryMetaSubClass.Login,
                 MetaValue = "Login"
             };
 
@@ -68,8 +68,8 @@ namespace RenneNo.Services
             {
                 TelemetryType = TelemetryType.GameStart,
                 SourceType = TelemetrySourceType.NotTrusted,
-                MetaClass = 200,
-                MetaSubClass = 1,
+                MetaClass = TelemetryMetaClass.Gameplay,
+                MetaSubClass = TelemetryMetaSubClass.GameStart,
                 MetaValue = $"gameId={gameId};gameName={gameName}"
             };
 
@@ -90,9 +90,9 @@ namespace RenneNo.Services
             {
                 TelemetryType = TelemetryType.Registration,
                 SourceType = TelemetrySourceType.NotTrusted,
-                MetaClass = 100,
-                MetaSubClass = 4,
-                MetaValue = $"Registration"
+                MetaClass = TelemetryMetaClass.Account,
+                MetaSubClass = TelemetryMetaSubClass.Registration,
+                MetaValue = "Registration"
             };
 
             TrackSafe(telemetryEvent);
