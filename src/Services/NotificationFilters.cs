@@ -11,11 +11,11 @@ public static class NotificationFilters
             return false;
         }
 
-        var expiresAt = notification.GetType().GetProperty("ExpiresAt");
-        if (expiresAt?.PropertyType == typeof(DateTime?))
+        var expiresAtProperty = notification.GetType().GetProperty("ExpiresAt");
+        if (expiresAtProperty?.PropertyType == typeof(DateTime?))
         {
-            var val = expiresAt.GetValue(notification);
-            if (val is DateTime expiresValue)
+            var value = expiresAtProperty.GetValue(notification);
+            if (value is DateTime expiresValue)
             {
                 return expiresValue > DateTime.UtcNow;
             }
