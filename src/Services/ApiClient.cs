@@ -2095,7 +2095,7 @@ namespace RenneNo.Services
 
         public async Task<GameMetadata?> GetLauncherMetadataAsync()
         {
-            var key = $"{nameof(GetLauncherMetadataAsync)}";
+            var key = nameof(GetLauncherMetadataAsync);
             return await MakeSingleRequestAsync(key, async () =>
             {
                 try
@@ -2163,7 +2163,7 @@ namespace RenneNo.Services
 
         public async Task<Zaltatec.API.APIResponse<List<GameMetadata>>?> FetchAvailableGamesAsync()
         {
-            var key = $"{nameof(FetchAvailableGamesAsync)}";
+            var key = nameof(FetchAvailableGamesAsync);
             return await MakeSingleRequestAsync(key, async () =>
             {
                 try
