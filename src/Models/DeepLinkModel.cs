@@ -14,7 +14,6 @@ public class DeepLinkModel : RenneNo.Data.ObservableData
         get => _deepLink;
         set
         {
-            // An equal value is ignored, so setting it again queues no change.
             if (!_deepLink.Equals(value))
             {
                 _deepLink = value;

@@ -34,7 +34,6 @@ public class RuntimeGameInstallationData : ObservableData
 	public TimeSpan? InstallationTimeRemaining
 	{
 		get => _installationTimeRemaining;
-		// A change between null and a value, in either direction, counts as a change.
 		set { if (_installationTimeRemaining != value) { _installationTimeRemaining = value; QueueChangedEvent(); } }
 	}
 }

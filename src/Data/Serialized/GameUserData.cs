@@ -9,7 +9,6 @@ public class GameUserData : ObservableData
         get => _isFavorite;
         set
         {
-            // Only a real change of the flag queues a notification.
             if (_isFavorite != value)
             {
                 _isFavorite = value;

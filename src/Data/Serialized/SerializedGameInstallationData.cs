@@ -15,7 +15,6 @@ public class SerializedGameInstallationData : ObservableData
         get => _path;
         set
         {
-            // Strings compare by value, so assigning the same path again queues nothing.
             if (_path != value)
             {
                 _path = value;
