@@ -522,7 +522,7 @@ namespace RenneNo.Services
         {
             // Create a lazy wrapper around the user’s factory
             var lazyTask = new Lazy<Task<object?>>(
-                async () => (object?)await factory().ConfigureAwait(false),
+                async () => await factory().ConfigureAwait(false),
                 LazyThreadSafetyMode.ExecutionAndPublication);
 
             // Get or add our Lazy<Task<object?>> to the map
@@ -550,7 +550,7 @@ namespace RenneNo.Services
         {
             // Create a lazy wrapper around the user’s factory
             var lazyTask = new Lazy<Task<object?>>(
-                async () => (object?) await factory().ConfigureAwait(false),
+                async () => await factory().ConfigureAwait(false),
                 LazyThreadSafetyMode.ExecutionAndPublication);
 
             // Get or add our Lazy<Task<object?>> to the map
@@ -629,15 +629,14 @@ namespace RenneNo.Services
                     ? new APIResponse(APIResponseResult.Error, responseCode, errorData)
                     : throw new Exception("Deserialized error data is null.");
             }
-            catch (Exception jecx)
+            catch (Exception ex)
             {
-                var errorMessage = $"[ApiClient] Error deserialization failed: {jecx}";
-                PathHelper.Log(errorMessage);
+                PathHelper.Log($"[ApiClient] Error deserialization failed: {ex}");
 
                 // HttpStatusCode is cast straight to ResponseCode. This relies on the two enums
                 // sharing numeric values, so for example ResponseCode.Unauthorized must equal 401
                 // for the retry check to work.
-                return CreateExceptionResponse(jecx, responseCode, new DetailedMessage
+                return CreateExceptionResponse(ex, responseCode, new DetailedMessage
                 {
                     ErrorMessage = "The call failed and the error data could not be read."
                 });
@@ -668,12 +667,11 @@ namespace RenneNo.Services
                         ? new APIResponse<T>(APIResponseResult.Success, responseCode, data)
                         : throw new Exception("Deserialized data is null.");
                 }
-                catch (Exception jecx)
+                catch (Exception ex)
                 {
-                    var errorMessage = $"[ApiClient] Data deserialization failed: {jecx}";
-                    PathHelper.Log(errorMessage);
+                    PathHelper.Log($"[ApiClient] Data deserialization failed: {ex}");
 
-                    return CreateExceptionResponse<T>(jecx, responseCode, new DetailedMessage
+                    return CreateExceptionResponse<T>(ex, responseCode, new DetailedMessage
                     {
                         ErrorMessage = "The call succeeded but the response data could not be read."
                     });
@@ -689,12 +687,11 @@ namespace RenneNo.Services
                         ? new APIResponse<T>(APIResponseResult.Error, responseCode, errorData)
                         : throw new Exception("Deserialized error data is null.");
                 }
-                catch (Exception jecx)
+                catch (Exception ex)
                 {
-                    var errorMessage = $"[ApiClient] Error deserialization failed: {jecx}";
-                    PathHelper.Log(errorMessage);
+                    PathHelper.Log($"[ApiClient] Error deserialization failed: {ex}");
 
-                    return CreateExceptionResponse<T>(jecx, responseCode, new DetailedMessage
+                    return CreateExceptionResponse<T>(ex, responseCode, new DetailedMessage
                     {
                         ErrorMessage = "The call failed and the error data could not be read."
                     });
@@ -1629,10 +1626,10 @@ namespace RenneNo.Services
 
                     // Every pair is appended to the URL as a query parameter. This call uses no
                     // session token, and the default API deadline.
-                    var queryParams = QueryHelpers.AddQueryString(_preAuthTelemetryUrl, telemetryData);
+                    var telemetryUrl = QueryHelpers.AddQueryString(_preAuthTelemetryUrl, telemetryData);
                     
                     using var timeoutCts = new CancellationTokenSource(DefaultApiTimeout);
-                    using var request = new HttpRequestMessage(HttpMethod.Get, queryParams);
+                    using var request = new HttpRequestMessage(HttpMethod.Get, telemetryUrl);
                     using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
                     
                     return response?.IsSuccessStatusCode == true;
@@ -2098,7 +2095,7 @@ namespace RenneNo.Services
 
         public async Task<GameMetadata?> GetLauncherMetadataAsync()
         {
-            var key = $"{nameof(GetLauncherMetadataAsync)}";
+            var key = nameof(GetLauncherMetadataAsync);
             return await MakeSingleRequestAsync(key, async () =>
             {
                 try
@@ -2166,7 +2163,7 @@ namespace RenneNo.Services
 
         public async Task<Zaltatec.API.APIResponse<List<GameMetadata>>?> FetchAvailableGamesAsync()
         {
-            var key = $"{nameof(FetchAvailableGamesAsync)}";
+            var key = nameof(FetchAvailableGamesAsync);
             return await MakeSingleRequestAsync(key, async () =>
             {
                 try
