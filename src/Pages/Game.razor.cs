@@ -502,7 +502,7 @@ public partial class Game : ComponentBase, IDisposable
             return ("Update", "", OnClickUpdate, true);
         }
 
-        // This should never happen - but add a safety return
+        // This should never happen
         throw new InvalidOperationException("No valid action available for the current game state.");
     }
 
