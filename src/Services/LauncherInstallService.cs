@@ -35,7 +35,7 @@ namespace RenneNo.Services
                 throw new ArgumentException("Installer file name cannot be empty.", nameof(fileName));
             }
 
-            var installerDir = Path.Combine(Path.GetTempPath(), "Zaltatec Games", "LauncherUpdate");
+            var installerDir = Path.Combine(PathHelper.GetBaseTempDirectory(), "LauncherUpdate");
             Directory.CreateDirectory(installerDir);
             var installerPath = Path.Combine(installerDir, safeFileName);
 

@@ -54,7 +54,7 @@ namespace RenneNo.Services
             return Path.Combine(GetBaseDataDirectory(), "Game");
         }
 
-        private static string GetBaseTempDirectory()
+        public static string GetBaseTempDirectory()
         {
             return Path.Combine(Path.GetTempPath(), "Zaltatec Games");
         }
