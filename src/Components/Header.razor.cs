@@ -528,7 +528,7 @@ public class Header : ComponentBase, IDisposable
             // Shell execute opens the file in the system's editor for JSON.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = Path.Combine(AppContext.BaseDirectory, AppConfig.FileName),
+                FileName = AppConfig.FilePath,
                 UseShellExecute = true
             });
         }

@@ -9,6 +9,10 @@ namespace RenneNo.Models;
 public class AppConfig
 {
     public const string FileName = "app_config.json";
+    /// <summary>
+    /// The file next to the program, which LoadAppConfig reads and the Header's menu opens.
+    /// </summary>
+    public static string FilePath => Path.Combine(AppContext.BaseDirectory, FileName);
 
     public string? GatewayUrl { get; set; }
     public HostKey ServerKey { get; set; } = HostKey.LIVE_WEST;
@@ -22,7 +26,7 @@ public class AppConfig
     /// </summary>
     public static AppConfig LoadAppConfig()
     {
-        var path = Path.Combine(AppContext.BaseDirectory, FileName);
+        var path = FilePath;
         try
         {
             if (File.Exists(path))
