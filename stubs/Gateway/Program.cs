@@ -39,8 +39,7 @@ var api = app.MapGroup("/api");
 // Routes that need a signed-in player: a missing, expired or unknown bearer token gets 401.
 var secured = api.MapGroup("").AddEndpointFilter(async (context, next) =>
 {
-    var header = context.HttpContext.Request.Headers.Authorization.ToString();
-    var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header["Bearer ".Length..].Trim() : null;
+    var token = BearerToken(context.HttpContext.Request);
     var (check, account) = token == null ? (TokenCheck.Invalid, null) : state.Authenticate(token);
     if (check != TokenCheck.Valid)
     {
@@ -113,8 +112,7 @@ api.MapPost("/registration/register", (string? type, RegistrationRequest request
 api.MapPost("/refresh", (HttpRequest http, RefreshRequest request) =>
 {
     var playerId = http.Headers["X-Player-Id"].ToString();
-    var header = http.Headers.Authorization.ToString();
-    var accessToken = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header["Bearer ".Length..].Trim() : null;
+    var accessToken = BearerToken(http);
     if (string.IsNullOrEmpty(playerId) || string.IsNullOrEmpty(request.RefreshToken))
         return AuthProblem(401, "Refresh failed", "X-Player-Id and a refresh token are required.", "PAUTH_0008", "Session is invalid or expired", null);
 
@@ -347,6 +345,13 @@ static string AbsoluteUrl(HttpRequest http, string path) =>
     string.IsNullOrEmpty(path) || path.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || path.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
         ? path
         : $"{http.Scheme}://{http.Host}{(path.StartsWith('/') ? "" : "/")}{path}";
+
+// The token of an "Authorization: Bearer ..." header, or null without one.
+static string? BearerToken(HttpRequest http)
+{
+    var header = http.Headers.Authorization.ToString();
+    return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header["Bearer ".Length..].Trim() : null;
+}
 
 static T Clone<T>(T value) => JsonSerializer.Deserialize<T>(JsonSerializer.SerializeToUtf8Bytes(value))!;
 
